@@ -1,0 +1,229 @@
+using System;
+using System.Web;
+using System.Web.Mvc;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+using ValleVex;
+using ValleVex.Web;
+
+using Web911.Core.Events;
+using Web911.Core.Models;
+using Web911.Core.Data;
+
+namespace Web911.WebApp.Controllers
+{
+    [SessionState(System.Web.SessionState.SessionStateBehavior.Disabled)]
+    [SessionExpire]
+    public class AsyncEventController : AsyncController
+    {
+        private static long threadCount;
+
+        private class EventManager
+        {
+            public CancellationTokenSource cancellationTokenSource;
+            public string eventType;
+            public bool isCancelled;
+            public DateTime time;
+        }
+        private static Dictionary<string, EventManager> EventManagerInstance;
+
+        public AsyncEventController()
+        {
+            if (AsyncEventController.EventManagerInstance == null)
+            {
+                AsyncEventController.EventManagerInstance = new Dictionary<string, EventManager>();
+            }
+        }
+
+        public static void CancelSubscription(string clientID, string sessionID)
+        {
+            try
+            {
+                string EMID = clientID + sessionID;
+                if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                {
+                    if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                    {
+                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
+                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
+                        AsyncEventController.EventManagerInstance[EMID].eventType = "cancellation_event";
+                        AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                        Logging.LogDebugMessage("Subscription cancelled for {0} - {1}", clientID, sessionID);
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                Logging.LogDebugMessage("Subscription cancellation error for {0} - {1}: {2}", clientID, sessionID, ex.Message);
+            }
+        }
+
+
+        [NoAsyncTimeout]
+        public void EventAsync(string eventType, string clientID, string sessionID, int reportNum = 0)
+        {
+            if (string.IsNullOrEmpty(sessionID) || string.IsNullOrEmpty(clientID) || (Singleton<Repository>.Instance.IsClientConnected(clientID) == false))
+            {
+                HttpContext.Response.Redirect("~/Account/Login/true", false);
+                HttpContext.ApplicationInstance.CompleteRequest();
+                return;
+            }
+
+
+            string EMID = clientID + sessionID;
+            if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+            {
+                if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                {
+                    AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
+                    AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
+                    AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                    Logging.LogDebugMessage("CLIENT {0}: Subscription cancelled", clientID);
+                }
+            }
+            else
+            {
+                AsyncEventController.EventManagerInstance.Add(EMID, new EventManager());
+            }
+
+            CancellationTokenSource myCancellationTokenSource = new CancellationTokenSource();
+            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource = myCancellationTokenSource;
+            AsyncEventController.EventManagerInstance[EMID].eventType = eventType;
+            AsyncEventController.EventManagerInstance[EMID].isCancelled = false;
+            AsyncEventController.EventManagerInstance[EMID].time = System.DateTime.Now;
+
+
+            Logging.LogDebugMessage("CLIENT {0}: Thread count inc = {1}", clientID, Interlocked.Increment(ref AsyncEventController.threadCount));
+
+            EventServer eventsServer = new EventServer(Web911.WebApp.MvcApplication.MaxEventSubscriptionTimeout);
+
+            AsyncManager.OutstandingOperations.Increment();
+            Task.Factory.StartNew(() =>
+            {
+                eventsServer.WaitForNewEvents(
+                    clientID,
+                    sessionID,
+                    eventType,
+                    myCancellationTokenSource.Token,
+                    obj =>
+                    {
+                        var _obj = (Web911.Core.Events.RespComplete)obj;
+                        object _resp;
+                        string _clientID;
+                        string _resptype;
+
+
+                        _resp = _obj.resp;
+                        _clientID = clientID;
+                        _resptype = _obj.respType;
+
+
+                        if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                        {
+                            if ((_resptype == "cancellation") && (AsyncEventController.EventManagerInstance[EMID].eventType == "cancellation_event"))
+                            {
+                                _resptype = "termination";
+                                AsyncEventController.EventManagerInstance.Remove(EMID);
+                            }
+                        }
+
+
+
+                        AsyncManager.Parameters["resp"] = _resp;
+                        AsyncManager.Parameters["clientID"] = _clientID;
+                        AsyncManager.Parameters["resptype"] = _resptype;
+                        AsyncManager.OutstandingOperations.Decrement();
+                    });
+            });
+
+
+
+            if (eventType == "report_event" && reportNum != 0) //call this only after started waiting for new event
+            {
+
+                Singleton<Repository>.Instance.ReportRepositories[clientID].CurrentReportNumber = reportNum;
+                Singleton<Repository>.Instance.ClientConnections[clientID].melvanorClient.RequestReport(reportNum, clientID);
+            }
+
+
+            Logging.LogDebugMessage("CLIENT {0}: Started new async worker thread for event: {1}", clientID, eventType);
+        }
+
+
+        public class jsonResp
+        {
+            public string respType;
+            public object respData;
+        }
+        public JsonResult EventCompleted(object resp, string clientID, string resptype)
+        {
+            string json = "";
+
+            ViewBag.ErrMsg = "";
+
+
+
+
+            Logging.LogDebugMessage("CLIENT {1}: Thread count dec = {0}", Interlocked.Decrement(ref AsyncEventController.threadCount), clientID);
+
+            if (resptype == "alarm")
+            {
+                List<AlarmModel> items = (List<AlarmModel>)resp;
+
+                jsonResp r = new jsonResp() { respType = "alarm", respData = items };
+                json = JsonConvert.SerializeObject(r);
+                Logging.LogInfoMessage("CLIENT {2}: Sending {0} alarm{1} to Summary.", items.Count, (items.Count == 1) ? "" : "s", clientID);
+            }
+            else if (resptype == "report")
+            {
+                ReportItemList items = (ReportItemList)resp;
+
+                jsonResp r = new jsonResp() { respType = "report", respData = items };
+                json = JsonConvert.SerializeObject(r);
+                Logging.LogInfoMessage("CLIENT {2}: Sending {0} report{1} (each report may contain one or more items).", items.ReportItems.Count, (items.ReportItems.Count == 1) ? "" : "s", clientID);
+            }
+            else if (resptype == "error" || resptype == "error_fatal")
+            {
+                jsonResp r = new jsonResp() { respType = resptype, respData = (string)resp };
+                json = JsonConvert.SerializeObject(r);
+
+                ViewBag.ErrMsg = (string)resp;
+            }
+            else if (resptype == "timeout")
+            {
+                jsonResp r = new jsonResp() { respType = "timeout", respData = (string)resp };
+                json = JsonConvert.SerializeObject(r);
+
+                ViewBag.ErrMsg = (string)resp;
+            }
+            else if (resptype == "cancellation")
+            {
+                jsonResp r = new jsonResp() { respType = "cancellation", respData = (string)resp };
+                json = JsonConvert.SerializeObject(r);
+
+                ViewBag.ErrMsg = (string)resp;
+            }
+            else if (resptype == "termination")
+            {
+                jsonResp r = new jsonResp() { respType = "termination", respData = (string)resp };
+                json = JsonConvert.SerializeObject(r);
+
+                ViewBag.ErrMsg = (string)resp;
+            }
+            else if (resptype == "refresh_request")
+            {
+                Logging.LogDebugMessage("CLIENT {0}: returning a refreshRequest: {1}", clientID, (string)resp);
+                jsonResp r = new jsonResp() { respType = "refresh_request", respData = (string)resp };
+                json = JsonConvert.SerializeObject(r);
+
+                ViewBag.ErrMsg = (string)resp;
+            }
+
+            return Json(json, JsonRequestBehavior.AllowGet);
+        }
+    }
+}
