@@ -315,7 +315,7 @@ namespace Melvanor.Common.SQLite
         /// </summary>
         public M9SQLiteInterface(string path, string filename)
 	    {
-            m_connStr = string.Format("Data Source={0}\\{1}", path, filename);
+            m_connStr = string.Format("Data Source={0}", System.IO.Path.Combine(path, filename));
 	    }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace Melvanor.Common.SQLite
             SQLiteConnection conn = new SQLiteConnection(m_connStr);
             SQLiteDataReader reader = null;
             conn.Open();
-            Dictionary<string, Common.deviceInfo> deviceInfo = null;
+            Dictionary<string, deviceInfo> deviceInfo = null;
             string sql = "SELECT * FROM M9DeviceInfo ORDER BY devType, address";
 
             try
@@ -367,14 +367,14 @@ namespace Melvanor.Common.SQLite
                 using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
                 {
                     reader = cmd.ExecuteReader();
-                    deviceInfo = new Dictionary<string, Common.deviceInfo>();
+                    deviceInfo = new Dictionary<string, deviceInfo>();
                     while (reader.Read())
                     {
                         int ordinal = reader.GetOrdinal("notificationSound");
                         // A NULL notificationSound is read as "default", the same value the column
                         // default supplies.
                         string notificationSound = reader.IsDBNull(ordinal) ? "default" : reader.GetString(ordinal);
-                        deviceInfo.Add(reader.GetString(reader.GetOrdinal("address")), new Common.deviceInfo(reader.GetString(reader.GetOrdinal("devType")), reader.GetString(reader.GetOrdinal("devToken")), notificationSound));
+                        deviceInfo.Add(reader.GetString(reader.GetOrdinal("address")), new deviceInfo(reader.GetString(reader.GetOrdinal("devType")), reader.GetString(reader.GetOrdinal("devToken")), notificationSound));
                     }
                 }
             }
