@@ -30,7 +30,7 @@ namespace Melvanor.Server
             {
                 M911LogInformation = logger;
                 TerminateRequest(address);
-                M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.BridgeServices,
+                M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.BridgeServices,
                         "Adding health requestor {0} to the list of requestors", address);
                 _healthRequestors.Add(address, new HealthResponseManager(address, logger));                    
             }
@@ -44,7 +44,7 @@ namespace Melvanor.Server
                 {
                     if (M911LogInformation != null)
                     {
-                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.BridgeServices,
+                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.BridgeServices,
                             "Requestor {0} not found in list of requestors, system {1} sent {2}", address, system, description);
                     }
                     return;
@@ -55,7 +55,7 @@ namespace Melvanor.Server
                 {
                     if (M911LogInformation != null)
                     {
-                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.BridgeServices,
+                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.BridgeServices,
                                     "HealthResponseManager is null for requestor {0}", address);
                     }
                     return;
@@ -74,7 +74,7 @@ namespace Melvanor.Server
                     _healthRequestors[address].Abort();
                     if (M911LogInformation != null)
                     {
-                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.BridgeServices,
+                        M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.BridgeServices,
                         "Removing health requestor {0} from the list of requestors", address);                        
                     }
                     return _healthRequestors.Remove(address);

@@ -7,7 +7,6 @@ using System.Timers;
 using Melvanor.Common;
 using Melvanor.Server.SasamatBridge;
 using TELTATRA.BusinessCore.Helpers;
-using Sasamat;
 using System.ServiceModel.Discovery;
 using M9NDMessages.DataStructures;
 using M9ClientMessages.ServerMessageHandlers;

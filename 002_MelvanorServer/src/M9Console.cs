@@ -70,8 +70,8 @@ namespace Melvanor.Server {
         // Initialize access to the database
         private static bool initDB() {
             // The database directory is the install path joined with the configured relative
-            // SQLite path using a backslash, for example "C:\M911" and "db" give "C:\M911\db".
-            string db_file = string.Format("{0}\\{1}", M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
+            // SQLite path, for example "C:\M911" and "db" give "C:\M911\db".
+            string db_file = System.IO.Path.Combine(M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
             m_m9SQLiteInterface = new M9SQLiteInterface(db_file, M9ServerConfiguration.SQliteFilename);
             if (m_m9SQLiteInterface.initSQL(m_m9StatusAndDiagnostics)) {
 				// Client event management is set up only when the database opened, because it is

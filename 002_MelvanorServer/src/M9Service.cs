@@ -111,7 +111,7 @@ namespace Melvanor.Server
 
         private static bool initDB()
         {
-            string path = string.Format(@"{0}\{1}", M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
+            string path = System.IO.Path.Combine(M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
 
             m_m9SQLiteInterface = new M9SQLiteInterface(path, M9ServerConfiguration.SQliteFilename);
 

@@ -91,27 +91,27 @@ namespace Melvanor.Server
             }
             catch (CryptographicException ex)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, M911EventCategory.SecurityInstall,
                     "X509 Certificate CryptographicException caught: Source: {0}, Message: {1}", ex.Source, ex.Message);
             }
             catch (SecurityException ex)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, M911EventCategory.SecurityInstall,
                     "X509 Certificate ArgumentOutOfRangeException caught: Source: {0}, Message: {1}", ex.Source, ex.Message);
             }
             catch (ArgumentException ex)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, M911EventCategory.SecurityInstall,
                     "X509 Certificate InvalidOperationException caught: Source: {0}, Message: {1}", ex.Source, ex.Message);
             }
             catch (Exception e)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, M911EventCategory.SecurityInstall,
                     "X509 Certificate Exception: {0}", e.Message);
 
                 if (e.InnerException != null)
                 {
-                    M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall,
+                    M911LogError(M911OutputTarget.Display | M911OutputTarget.Console, M911EventCategory.SecurityInstall,
                         "Inner exception: {0}", e.InnerException.Message);
                 }
             }
@@ -128,7 +128,7 @@ namespace Melvanor.Server
             str += string.Format("Key exchange: {0} strength {1}\n", stream.KeyExchangeAlgorithm, stream.KeyExchangeStrength);
             str += string.Format("Protocol: {0}\n", stream.SslProtocol);
 
-            M911LogInformation(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "{0}\n", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}\n", str);
         }
 
         private static void DisplaySecurityServices(SslStream stream)
@@ -138,7 +138,7 @@ namespace Melvanor.Server
             str += string.Format("IsSigned: {0}\n", stream.IsSigned);
             str += string.Format("Is Encrypted: {0}\n", stream.IsEncrypted);
 
-            M911LogInformation(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "{0}\n", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}\n", str);
         }
 
         private static void DisplayStreamProperties(SslStream stream)
@@ -147,7 +147,7 @@ namespace Melvanor.Server
             str += string.Format("Can read: {0}, write {1}\n", stream.CanRead, stream.CanWrite);
             str += string.Format("Can timeout: {0}\n", stream.CanTimeout);
 
-            M911LogInformation(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "{0}\n", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}\n", str);
         }
 
         private static void DisplayCertificateInformation(SslStream stream)
@@ -182,7 +182,7 @@ namespace Melvanor.Server
                 str += string.Format("Remote certificate is null.\n");
             }
 
-            M911LogInformation(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "{0}\n", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}\n", str);
         }
 
         // Simplification of all SSLStream display stats
@@ -206,13 +206,13 @@ namespace Melvanor.Server
             X509Certificate2 cert = GetX509Certificate();
             if (cert == null)
             {
-                M911LogError(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "Certificate not found.");
+                M911LogError(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "Certificate not found.");
                 return;
             }
 
             string str = cert.ToString(true);
 
-            M911LogInformation(M911OutputTarget.Console, (uint)M911EventCategory.SecurityInstall, "{0}", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}", str);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Melvanor.Server
             M911LogWarning = new M911StatusAndDiagnostics(m_m9StatusAndDiagnostics.M9LogWarning);
             M911LogError = new M911StatusAndDiagnostics(m_m9StatusAndDiagnostics.M9LogError);
 
-            M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup, "Creating mobile device interface");
+            M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup, "Creating mobile device interface");
 
             m_bridgeInterface = new M9BridgeCommunications(m_m9StatusAndDiagnostics,true);
 
@@ -77,17 +77,17 @@ namespace Melvanor.Server
             m_M9MobileCommunicator = new M9MobileClientSocketService(m_M9Port, m_m9StatusAndDiagnostics);
             m_mobileDeviceAddressManagement = new MobileDeviceAddressManagement();
 
-            M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup, 
+            M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup, 
                 "Setting up web listener at {0} on port {1}", m_M9HostName, m_M9Port);
 
             if (m_M9MobileCommunicator.M9MCSetListener())
             {
-                M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup, "Preparing to accept connections");
+                M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup, "Preparing to accept connections");
 
                 if (m_M9MobileCommunicator.M9MCAcceptConnections())
                 {
 
-                    M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup, "Waiting for client connection requests...");
+                    M911LogInformation(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup, "Waiting for client connection requests...");
                     if (!m_M9MobileCommunicator.ClientRequestReceivedSet())
                     {
                         m_M9MobileCommunicator.ClientRequestReceived += MobileRequestHandler;
@@ -115,7 +115,7 @@ namespace Melvanor.Server
 
         public ClientRequestStatus MobileRequestHandler(string requestName, string message, MobileDeviceData mda)
         {
-            M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.CommunicationSetup,
+            M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.CommunicationSetup,
                 "Received '{0}' request from mobile client - {1}", requestName, message);
 
             requestName = requestName.ToLower(); // No need to worry about different casing
@@ -200,7 +200,7 @@ namespace Melvanor.Server
             }
             catch (Exception ex)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup,
                     "Mobile Client Service: MobileRequestHandler: Exception processing client request ({0}) - {1}", requestName, ex.Message);
             }
 
@@ -260,7 +260,7 @@ namespace Melvanor.Server
             }
             catch (Exception ex)
             {
-                M911LogError(M911OutputTarget.Display | M911OutputTarget.File, (uint)M911EventCategory.CommunicationSetup,
+                M911LogError(M911OutputTarget.Display | M911OutputTarget.File, M911EventCategory.CommunicationSetup,
                     "Mobile Client Service: getRequestParameters: Exception parsing request: {0}, Error: {1}", message, ex.Message);
 
                 return null;
@@ -460,7 +460,7 @@ namespace Melvanor.Server
             // Remove device registration from sqlite table
              if (m_m9SQLiteInterface.RemoveDeviceInfo(address) && m_m9SQLiteInterface.RemoveEventData(address))
             {
-                M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, (uint)M911EventCategory.CommunicationSetup,
+                M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.CommunicationSetup,
                     "UnRegisterWithServer response (success) to client: address {0}", address);
                 return ClientRequestStatus.OK;
             }

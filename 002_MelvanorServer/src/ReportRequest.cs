@@ -38,19 +38,19 @@ namespace Melvanor.Server
                 // outranks a license refusal.
                 if (IsABadItemReceived)
                 {
-                    PelnoviaService.SendErrorMessage(Address, "-1", Melvanor.Common.errorType.Error, "Bad 411 Report Item Requested:" + ReportItem);
+                    SasamatService.SendErrorMessage(Address, "-1", errorType.Error, "Bad 411 Report Item Requested:" + ReportItem);
                 }
                 else if (IsBadReport)
                 {
-                    PelnoviaService.SendErrorMessage(Address, "-1", Melvanor.Common.errorType.Error, "Bad 411 Report Number Requested:" + ReportNumber);
+                    SasamatService.SendErrorMessage(Address, "-1", errorType.Error, "Bad 411 Report Number Requested:" + ReportNumber);
                 }
                 else if (IsBadLicense)
                 {
-                    PelnoviaService.SendErrorMessage(Address, "-1", Melvanor.Common.errorType.Error, "411 Request Rejected per license");
+                    SasamatService.SendErrorMessage(Address, "-1", errorType.Error, "411 Request Rejected per license");
                 }
                 else
                 {
-                    PelnoviaService.SendErrorMessage(Address, "-1", Melvanor.Common.errorType.Error, "No response received for report request");
+                    SasamatService.SendErrorMessage(Address, "-1", errorType.Error, "No response received for report request");
                 }
             }          
             // This runs whether or not an item arrived, so every request leaves the pending list

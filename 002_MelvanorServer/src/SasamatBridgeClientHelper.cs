@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel.Discovery;
+using Melvanor.Common;
 
 namespace Melvanor.Server
 {

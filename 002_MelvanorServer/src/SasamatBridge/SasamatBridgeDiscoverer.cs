@@ -4,7 +4,6 @@ using System.ServiceModel.Discovery;
 using Melvanor.Common;
 using TELTATRA.BusinessCore.Helpers;
 using TELTATRA.BusinessCore.MessageData;
-using TELTATRA.BusinessCore.Abstractions;
 
 namespace Melvanor.Server.SasamatBridge
 {

@@ -127,6 +127,8 @@ namespace Melvanor.Common
                         // The configured size is in kilobytes. The event log API keeps it in 64 KB
                         // steps, so for example 1000 becomes 1024. A value outside the allowed
                         // range throws here.
+                        try
+                        {
                         log.MaximumKilobytes = Convert.ToInt64(M9ServerConfiguration.LogFileSize);
                         // The policy name is matched without regard to case, so
                         // "overwriteasneeded" is accepted. A name that is not an OverflowAction
@@ -135,6 +137,12 @@ namespace Melvanor.Common
                         // The 7 is the retention period in days. It only takes effect with
                         // OverwriteOlder.
                         log.ModifyOverflowPolicy(oa, 7);
+                        }
+                        catch (NotSupportedException)
+                        {
+                            // Mono's file-based event log keeps no size or overflow policy.
+                            Console.WriteLine("Event log size and overflow policy not supported here; left as they are.");
+                        }
                         break;
                     }
                 }
@@ -282,8 +290,8 @@ namespace Melvanor.Common
         /// map to Ux9DBManager.DataManagerSummaryCategory
         /// Default: MANAGEMENT category
         /// </param>
-        public static void M911LogS(string output, M911OutputTarget target,
-                                   System.Diagnostics.EventLogEntryType type, M911EventCategory category)
+        public static void M911LogS(string output, M911OutputTarget target = M911OutputTarget.MELVANOR_LOG,
+                                   System.Diagnostics.EventLogEntryType type = EventLogEntryType.Information, M911EventCategory category = M911EventCategory.MANAGEMENT)
         {
             // This static form behaves like M911Log but can be called without an instance. It
             // shares the same static state and console lock.
