@@ -25,13 +25,21 @@ namespace Melvanor.Tests
     public static class TestFolders
     {
         /// <summary>
+        /// The test's build output, also from inside the hosted domain.
+        /// </summary>
+        public static string Output
+        {
+            get { return System.Web.Hosting.HostingEnvironment.IsHosted ? System.Web.HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        /// <summary>
         /// A new folder holding a copy of the server's shipped settings file.
         /// </summary>
         public static string NewServerFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "m9test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, M9ServerConfiguration.CONFIGURATION_FILENAME),
+            File.Copy(Path.Combine(Output, M9ServerConfiguration.CONFIGURATION_FILENAME),
                       Path.Combine(dir, M9ServerConfiguration.CONFIGURATION_FILENAME));
             return dir;
         }

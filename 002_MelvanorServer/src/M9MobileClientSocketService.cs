@@ -283,7 +283,6 @@ namespace Melvanor.Server
                 M911LogInformation(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.General, "ProcessAsyncAuthenticateAsServer got sslStream");
 
                 M9X509Certificate.DisplayAuthenticatedStreamProperties(ssl);
-                ssl.ReadTimeout = 5000; // in milliseconds
                 ssl.WriteTimeout = 5000; // in milliseconds
 
                 M911LogInformation(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.WebSecurity,

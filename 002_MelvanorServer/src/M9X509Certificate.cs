@@ -124,7 +124,15 @@ namespace Melvanor.Server
         {
             string str = string.Format("\nCertificate Security Level:\n");
             str += string.Format("Cipher: {0} strength {1}\n", stream.CipherAlgorithm, stream.CipherStrength);
-            str += string.Format("Hash: {0} strength {1}\n", stream.HashAlgorithm, stream.HashStrength);
+            try
+            {
+                str += string.Format("Hash: {0} strength {1}\n", stream.HashAlgorithm, stream.HashStrength);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                // Mono names no hash type for some cipher suites.
+                str += string.Format("Hash: not reported\n");
+            }
             str += string.Format("Key exchange: {0} strength {1}\n", stream.KeyExchangeAlgorithm, stream.KeyExchangeStrength);
             str += string.Format("Protocol: {0}\n", stream.SslProtocol);
 
@@ -153,7 +161,15 @@ namespace Melvanor.Server
         private static void DisplayCertificateInformation(SslStream stream)
         {
             string str = string.Format("\nCertificate Information:\n");
-            str += string.Format("Certificate revocation list checked: {0}\n", stream.CheckCertRevocationStatus);
+            try
+            {
+                str += string.Format("Certificate revocation list checked: {0}\n", stream.CheckCertRevocationStatus);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's SslStream does not report it.
+                str += string.Format("Certificate revocation list checked: not reported\n");
+            }
 
             X509Certificate localCertificate = stream.LocalCertificate;
             if (stream.LocalCertificate != null)
