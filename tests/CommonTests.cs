@@ -29,7 +29,7 @@ namespace Melvanor.Tests
         /// </summary>
         public static string Output
         {
-            get { return System.Web.Hosting.HostingEnvironment.IsHosted ? System.Web.HttpRuntime.BinDirectory : AppDomain.CurrentDomain.BaseDirectory; }
+            get { return HostedDomain.TestOutput ?? AppDomain.CurrentDomain.BaseDirectory; }
         }
 
         /// <summary>

@@ -22,13 +22,34 @@ namespace Melvanor.Tests
                 File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(dir, "Web.config"));
                 Mono.Unix.UnixFileSystemInfo.GetFileSystemEntry(AppDomain.CurrentDomain.BaseDirectory).CreateSymbolicLink(Path.Combine(dir, "bin"));
                 m_instance = (HostedDomain)ApplicationHost.CreateApplicationHost(typeof(HostedDomain), "/", dir);
+                m_instance.SetTestOutput(AppDomain.CurrentDomain.BaseDirectory);
             }
             m_instance.Invoke(action);
         }
 
+        /// <summary>
+        /// The test's build output folder, as the test domain sees it.
+        /// </summary>
+        public static string TestOutput { get; private set; }
+
+        public void SetTestOutput(string folder)
+        {
+            TestOutput = folder;
+        }
+
+        /// <summary>
+        /// Test failures are not serializable across domains, so they come back as their text.
+        /// </summary>
         public void Invoke(Action action)
         {
-            action();
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(ex.ToString());
+            }
         }
 
         public override object InitializeLifetimeService()

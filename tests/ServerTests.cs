@@ -4,7 +4,9 @@ using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using Melvanor.Common;
 using Melvanor.Common.SQLite;
 using Melvanor.Server;
@@ -13,34 +15,110 @@ using Xunit;
 namespace Melvanor.Tests
 {
     /// <summary>
-    /// The server's start-up pieces on a temporary settings folder, store and certificate, with
-    /// the TLS listener on a free port of 127.0.0.1; started once, in the hosted domain, whose
-    /// Web.config holds the bridge client endpoint.
+    /// The server's start-up pieces on a temporary settings folder, store and certificate, started
+    /// once in the hosted domain (whose Web.config, the test's .config file, holds the WCF
+    /// endpoints), with the alarm bridge and two push proxy stand-ins as processes. Everything
+    /// uses the test ports of the test's .config file, so a running server does not collide.
     /// </summary>
     public static class ServerUnderTest
     {
+        public const int BRIDGE_PORT = 59310;
+        public static readonly int[] PROXY_PORTS = { 59320, 59321 };
+
         public static string Folder { get; private set; }
         public static M9SQLiteInterface Store { get; private set; }
         public static MobileClientService Listener { get; private set; }
+        public static int Port { get; private set; }
+        public static Process Bridge { get; private set; }
+        public static Process[] Proxies { get; private set; }
 
         static ServerUnderTest()
         {
             Folder = TestFolders.NewServerFolder();
-            Process.Start("bash", string.Format("\"{0}\" \"{1}\"", Path.Combine(TestFolders.Output, "make-certificates.sh"), Folder)).WaitForExit();
+            // The listener's certificate goes beside the settings, the push proxy client's beside
+            // the program (here the hosted domain's folder).
+            foreach (string folder in new[] { Folder, AppDomain.CurrentDomain.BaseDirectory })
+            {
+                Process.Start("bash", string.Format("\"{0}\" \"{1}\"", Path.Combine(TestFolders.Output, "make-certificates.sh"), folder)).WaitForExit();
+            }
             TestFolders.LoadSettings(Folder);
-            M9ServerConfiguration.WebServerPort = FreePort.Next();
+            Port = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["MelvanorServerPort"]);
+            Assert.True(new M9ServerConfiguration().setConfigItem("webServer", "webServerPort", Port.ToString(), "Port Number"));
+            Assert.True(M9ServerConfiguration.WriteObjectToXMLFile("win911Bridge", new BridgeConfiguration { UseDiscovery = false, Addresses = { new AddressConfiguration("127.0.0.1", BRIDGE_PORT) } }));
+            Assert.True(M9ServerConfiguration.WriteObjectToXMLFile("pushProxyServers", PROXY_PORTS.Select(p => new PushProxyServer { ppsIPAddress = "127.0.0.1", ppsPort = p }).ToList()));
+            TestFolders.LoadSettings(Folder);
+
+            Bridge = StartStandIn("AlarmBridge", "", config => config.Replace(":59110/", ":" + BRIDGE_PORT + "/").Replace(":59100/", ":59300/"));
+            Proxies = PROXY_PORTS.Select(p => StartStandIn("PushProxy", p.ToString(), config => config)).ToArray();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => { Bridge.Kill(); Array.ForEach(Proxies, p => p.Kill()); };
+            Thread.Sleep(3000);
 
             var diagnostics = new M9StatusAndDiagnostics();
             Store = new M9SQLiteInterface(Path.Combine(Folder, M9ServerConfiguration.SQlitePath), M9ServerConfiguration.SQliteFilename);
             Assert.True(Store.initSQL(diagnostics));
             M9ClientCommunications.InitClientEventManagement(Store, diagnostics);
+            Assert.True(SasamatService.StartSasamatService(diagnostics));
             Listener = new MobileClientService(Store, diagnostics);
             Assert.True(Listener.StartMobileClientService());
         }
 
+        /// <summary>
+        /// Runs a copy of a stand-in's build output with its .config file changed, reading
+        /// commands from the test.
+        /// </summary>
+        private static Process StartStandIn(string name, string arguments, Func<string, string> changeConfig)
+        {
+            string built = Path.GetFullPath(Path.Combine(TestFolders.Output, "../../../../stubs", name, "bin/Debug/net48"));
+            string copy = Path.Combine(Folder, name + arguments);
+            Directory.CreateDirectory(copy);
+            foreach (string file in Directory.GetFiles(built))
+            {
+                File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            }
+            string config = Path.Combine(copy, name + ".exe.config");
+            File.WriteAllText(config, changeConfig(File.ReadAllText(config)));
+            var info = new ProcessStartInfo("mono", name + ".exe " + arguments)
+            {
+                WorkingDirectory = copy, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => Output.Add(name + arguments + ": " + e.Data);
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        /// <summary>
+        /// What the stand-ins printed, such as each push a proxy received.
+        /// </summary>
+        public static readonly System.Collections.Concurrent.ConcurrentQueue<string> Printed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+        private static class Output
+        {
+            public static void Add(string line)
+            {
+                Printed.Enqueue(line);
+            }
+        }
+
+        /// <summary>
+        /// Starts the server on first use; every call points the store's shared connection string
+        /// back at the server's database, which other tests' stores move.
+        /// </summary>
         public static void Start()
         {
-            M9SQLiteInterface store = Store;
+            new M9SQLiteInterface(Path.Combine(Folder, M9ServerConfiguration.SQlitePath), M9ServerConfiguration.SQliteFilename);
+        }
+
+        /// <summary>
+        /// Waits (20 seconds unless told) for a stand-in to print a line holding the text.
+        /// </summary>
+        public static void AssertPrinted(string text, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !Printed.Any(l => l.Contains(text)); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(Printed.Any(l => l.Contains(text)), "Not printed: " + text + "\n" + string.Join("\n", Printed));
         }
     }
 
@@ -57,7 +135,7 @@ namespace Melvanor.Tests
             m_tcp = new TcpClient("127.0.0.1", port);
             Stream = new SslStream(m_tcp.GetStream(), false, (sender, certificate, chain, errors) => true);
             Stream.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls, false);
-            Stream.ReadTimeout = 20000;
+            Stream.ReadTimeout = 45000;
         }
 
         /// <summary>
@@ -77,6 +155,24 @@ namespace Melvanor.Tests
             return Encoding.UTF8.GetString(buffer, 0, count);
         }
 
+        /// <summary>
+        /// Sends a request (when one is given) and reads until what arrived holds every text.
+        /// </summary>
+        public string ReadUntil(string request, params string[] texts)
+        {
+            if (request != null)
+            {
+                byte[] bytes = Encoding.ASCII.GetBytes("GET " + request + " HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                Stream.Write(bytes, 0, bytes.Length);
+            }
+            var received = new StringBuilder();
+            while (!texts.All(t => received.ToString().Contains(t)))
+            {
+                received.Append(Read());
+            }
+            return received.ToString();
+        }
+
         public void Dispose()
         {
             m_tcp.Close();
@@ -92,7 +188,7 @@ namespace Melvanor.Tests
             HostedDomain.Run(() =>
             {
                 ServerUnderTest.Start();
-                using (var client = new TestClient(M9ServerConfiguration.WebServerPort))
+                using (var client = new TestClient(ServerUnderTest.Port))
                 {
                     Assert.StartsWith("HTTP/1.1 204 No Content", client.Request("/pingrequest"));
                     Assert.StartsWith("HTTP/1.1 201 Created", client.Request("/registerwithserver?address=phone1&deviceToken=token1&deviceType=Apple"));
@@ -117,7 +213,7 @@ namespace Melvanor.Tests
                 using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(ServerUnderTest.Folder, "M9.s3db")))
                 {
                     conn.Open();
-                    string minute = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:");
+                    string minute = DateTime.UtcNow.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:");
                     string old = DateTime.UtcNow.AddHours(-2).ToString("yyyy-MM-dd HH:mm:ss");
                     new System.Data.SQLite.SQLiteCommand(
                         "DELETE FROM M9EventData; INSERT INTO M9EventData (address, dateEntered, command, payload) VALUES " +

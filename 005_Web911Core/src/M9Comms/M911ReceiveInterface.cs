@@ -8,6 +8,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using ValleVex;
 using Newtonsoft.Json;
+using Melvanor.Server;
 using System.Linq;
 
 namespace Web911.Core.M9Comms
@@ -171,8 +172,8 @@ namespace Web911.Core.M9Comms
 
                     Logging.LogDebugMessage("M9MobileClientSocketService: Begin new message processing.");
 
-                    // Splitting on CRLF with empty entries kept leaves the payload second to last
-                    // and an empty string last, which analyzeReceivedData relies on.
+                    // Splitting on CRLF with empty entries kept leaves the payload third from last,
+                    // then two empty strings, which analyzeReceivedData relies on.
                     String[] headers = asynResult.sb.ToString().Split(new String[] { "\r\n" }, StringSplitOptions.None);
                     clientRequest cr = analyzeReceivedData(headers);
                     if (cr.status == "POST_DATA_OK")
@@ -296,9 +297,10 @@ namespace Web911.Core.M9Comms
                             // get the command and its payload
                             retVal.requestName = cmd;
                             // Only the single line just before the terminator is taken as payload;
-                            // for "POST /sendalarmmessage HTTP/1.1\r\n{json}\r\n\r\n" that is
-                            // "{json}". A message with no body yields its request line.
-                            retVal.payload = headers[headers.Length - 2].Trim();
+                            // "POST /sendalarmmessage HTTP/1.1\r\n{json}\r\n\r\n" splits into the
+                            // request line, "{json}", "" and "", so that is the third entry from
+                            // the end.
+                            retVal.payload = headers[headers.Length - 3].Trim();
                             retVal.status = "POST_DATA_OK";
                         }
                     }

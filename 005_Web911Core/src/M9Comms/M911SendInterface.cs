@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.IO;
 using ValleVex;
+using Melvanor.Server;
 
 namespace Web911.Core.M9Comms
 {

@@ -1,11 +1,11 @@
 using System.Windows;
 
-namespace Melvanor.Server.Settings.Manager
+namespace Melvanor.Server.Manager
 {
     /// <summary>
     /// Application object with no startup logic of its own.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
         public App()
         {

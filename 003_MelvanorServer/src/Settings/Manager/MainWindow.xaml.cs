@@ -91,7 +91,7 @@ namespace Melvanor.Server.Settings.Manager
             //------------------------------------------
             //  Initialize m_m9SQLiteInterface
             //------------------------------------------
-            m_m9SQLiteInterface = new M9SQLiteInterface(M9ServerConfiguration.SQlitePath, M9ServerConfiguration.SQliteFilename);
+            m_m9SQLiteInterface = new M9SQLiteInterface(System.IO.Path.Combine(M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath), M9ServerConfiguration.SQliteFilename);
             if (!m_m9SQLiteInterface.initSQL(m_m9StatusAndDiagnostics))
                 System.Environment.Exit(0);
 
@@ -649,7 +649,8 @@ namespace Melvanor.Server.Settings.Manager
             userCredentialsEdit.UserName = user.UserName;
             userCredentialsEdit.MelvanorCode = user.UserMelvanorCode;
             userCredentialsEdit.UserLocked = user.UserLocked;
-            userCredentialsEdit.ShowDialog();
+            if (userCredentialsEdit.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                return;
 
             // The user is fetched again after the dialog closes, so the changes below apply to the
             // stored record.
