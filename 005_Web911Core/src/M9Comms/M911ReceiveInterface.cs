@@ -172,9 +172,15 @@ namespace Web911.Core.M9Comms
 
                     Logging.LogDebugMessage("M9MobileClientSocketService: Begin new message processing.");
 
+                    // One read may hold several messages; each one up to its blank line is
+                    // handled in turn, and a partial one stays for the next read.
+                    String received = asynResult.sb.ToString();
+                    int end;
+                    while ((end = received.IndexOf("\r\n\r\n")) != -1)
+                    {
                     // Splitting on CRLF with empty entries kept leaves the payload third from last,
                     // then two empty strings, which analyzeReceivedData relies on.
-                    String[] headers = asynResult.sb.ToString().Split(new String[] { "\r\n" }, StringSplitOptions.None);
+                    String[] headers = received.Substring(0, end + 4).Split(new String[] { "\r\n" }, StringSplitOptions.None);
                     clientRequest cr = analyzeReceivedData(headers);
                     if (cr.status == "POST_DATA_OK")
                     {
@@ -242,9 +248,10 @@ namespace Web911.Core.M9Comms
                         // Send response back to Requester.
                     }
 
-                    // Anything received after the first terminator in the same read is discarded
-                    // along with this message.
+                    received = received.Substring(end + 4);
+                    }
                     asynResult.sb.Clear();
+                    asynResult.sb.Append(received);
 
                     doAsyncReceive(asynResult);
                 }

@@ -41,10 +41,13 @@ namespace Web911.Core.M9Comms
                 sobj.sslStream = secureStream;
 
                 var byteArray = Encoding.UTF8.GetBytes(request);
-                // Returns before the bytes are written; write failures surface only in
-                // processAsyncSend, so the debug line below reports the bytes queued, not the
-                // bytes delivered.
-                secureStream.BeginWrite(byteArray, 0, byteArray.Length, processAsyncSend, sobj);
+                // Written synchronously: under Mono an SslStream's BeginWrite waits for the
+                // receive loop's pending BeginRead to finish. The lock keeps requests from several
+                // threads whole.
+                lock (secureStream)
+                {
+                    secureStream.Write(byteArray, 0, byteArray.Length);
+                }
                 ValleVex.Logging.LogDebugMessage(String.Format("Sent {0} bytes to server ", byteArray.Length));
             }
             catch (ArgumentNullException ae)

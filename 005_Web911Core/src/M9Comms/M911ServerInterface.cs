@@ -59,12 +59,12 @@ namespace Web911.Core.M9Comms
                         return;
                     }
                     channel.secureStream = results.SecureStream;
-                    receiveInterface.BeginReceiveFromServer(results.SecureStream);
                     if (registerWithServer)
                     {
                         Singleton<M911SendInterface>.Instance.SendRequestToServer(results.SecureStream,
                             string.Format("/RegisterWithServer?address={0}&deviceToken={1}&deviceType=MobileView", clientID, results.SessionID));
                     }
+                    receiveInterface.BeginReceiveFromServer(results.SecureStream);
                 }, (sender, certificate, chain, errors) => true, SslProtocols.Tls);
 
                 lock (m_lock)
