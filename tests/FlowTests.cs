@@ -116,6 +116,28 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void HealthRepliesOfAllSystemsAreCombinedWorstFirst()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                using (var client = new TestClient(ServerUnderTest.Port))
+                {
+                    client.Request("/registerwithserver?address=flow7&deviceToken=tokenF7&deviceType=MobileView");
+                    var diagnostics = new Melvanor.Common.M9StatusAndDiagnostics();
+                    HealthManager.Singleton.RequestHealth("flow7", diagnostics.M9LogInformation);
+                    // A second system's reply, besides the bridge stand-in's own (OK).
+                    HealthManager.Singleton.HandleHealthRequestResponse("flow7", "Plant2", healthResponseType.Standby, "Plant 2 on standby");
+
+                    string health = client.ReadUntil(null, "/sendhealthresponse");
+                    Assert.Contains("\"type\":2", health);
+                    Assert.Contains("Plant2: Plant 2 on standby", health);
+                    Assert.Contains("Plant1: Bridge running", health);
+                }
+            });
+        }
+
+        [Fact]
         public void UnansweredOrRefusedReportRequestsTimeOutIntoErrors()
         {
             HostedDomain.Run(() =>
