@@ -34,6 +34,9 @@ namespace Melvanor.Tests
 
         static ServerUnderTest()
         {
+            // Under Mono every open SslStream read holds a pool thread; with the server and its
+            // clients in one process the pool would otherwise grow too slowly and stall them.
+            ThreadPool.SetMinThreads(200, 200);
             Folder = TestFolders.NewServerFolder();
             // The listener's certificate goes beside the settings, the push proxy client's beside
             // the program (here the hosted domain's folder).

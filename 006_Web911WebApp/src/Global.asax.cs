@@ -2,7 +2,6 @@ using System;
 using System.Web.Mvc;
 using System.Web.Routing;
 using ValleVex;
-using Web911.Core.Common;
 using log4net;
 using System.Web;
 using System.Web.Security;
@@ -62,6 +61,7 @@ namespace Web911.WebApp
 				"{controller}/{action}/{eventType}/{clientID}/{sessionID}/{reportNum}",
 				new { controller = "AsyncEvent", action = "Event", reportNum = UrlParameter.Optional }
 			);
+			((Route)routes["AsyncEvents"]).RouteHandler = new SessionlessRouteHandler();
 
 			routes.MapRoute(
 				"Relog",
@@ -129,6 +129,7 @@ namespace Web911.WebApp
 
 		protected void Application_Start()
 		{
+			log4net.Config.XmlConfigurator.Configure();
 			bool loggingEnabled = Convert.ToBoolean(WebConfigurationManager.AppSettings["LoggingEnabled"]);
 			Logging.LoggingEnabled = loggingEnabled;
 
@@ -137,7 +138,7 @@ namespace Web911.WebApp
 				m_log.InfoFormat("Application_Start called for WebApp");
 			}
 
-			int subscription = Convert.ToInt32(WebConfigurationManager.AppSettings["MaxAlarmSubscriptionTimeout"]);
+			MaxEventSubscriptionTimeout = Convert.ToInt32(WebConfigurationManager.AppSettings["MaxAlarmSubscriptionTimeout"]);
 			m_autoSessionTimeout = Convert.ToInt32(WebConfigurationManager.AppSettings["SessionTimeout"]);
 			m_longSessionTimeout = Convert.ToInt32(WebConfigurationManager.AppSettings["LongSessionTimeout"]);
 			

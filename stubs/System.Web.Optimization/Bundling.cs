@@ -159,7 +159,24 @@ namespace System.Web.Optimization
         public void Add(Bundle bundle)
         {
             m_bundles[bundle.Path] = bundle;
-            RouteTable.Routes.Insert(0, new Route(bundle.Path.TrimStart('~', '/'), new BundleHandler(this, bundle)));
+            RouteTable.Routes.Insert(0, new BundleRoute(bundle.Path.TrimStart('~', '/'), new BundleHandler(this, bundle)));
+        }
+
+        /// <summary>
+        /// Answers requests for the bundle's URL only; it makes no URL for other links, which
+        /// would otherwise all point at the first bundle.
+        /// </summary>
+        private class BundleRoute : Route
+        {
+            public BundleRoute(string url, IRouteHandler routeHandler)
+                : base(url, routeHandler)
+            {
+            }
+
+            public override VirtualPathData GetVirtualPath(RequestContext requestContext, RouteValueDictionary values)
+            {
+                return null;
+            }
         }
 
         public Bundle GetBundleFor(string bundleVirtualPath)

@@ -60,6 +60,12 @@ namespace Web911.Core.Events
             }
             connection.melvanorClient.StartSecureClientAsync(clientID, sessionID, (obj, cid, callbackType) =>
             {
+                // The callback stays with the client after this wait has completed; news arriving
+                // then is left marked new for the next wait.
+                if (done.IsSet)
+                {
+                    return;
+                }
                 if (callbackType == MelvanorClient.ALARM_RESPONSE || callbackType == MelvanorClient.REPORT_RESPONSE)
                 {
                     completeWithNew();

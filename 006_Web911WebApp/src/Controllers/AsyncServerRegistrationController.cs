@@ -81,6 +81,9 @@ namespace Web911.WebApp.Controllers
 		// placed in AsyncManager.Parameters are passed to this action method
 		public ActionResult ServerRegistrationCompleted(bool connected, string clientID, string message)
 		{
+			// Mono runs this on the thread that signalled completion, without the request's
+			// context, and views are found only with it.
+			System.Web.HttpContext.Current = HttpContext.ApplicationInstance.Context;
 			Logging.LogDebugMessage("Server reg dec Thread count = {0}", Interlocked.Decrement(ref threadCount));
 			if (connected)
 			{

@@ -8,7 +8,6 @@ using Web911.Core;
 using Web911.Core.Data;
 using Web911.WebApp.Models;
 using Web911.Core.Models;
-using Web911.Core.Infrastructure;
 using ValleVex;
 
 namespace Web911.WebApp.Controllers
