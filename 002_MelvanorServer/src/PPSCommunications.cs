@@ -217,6 +217,8 @@ namespace Melvanor.Server
             }
             catch (Exception ex)
             {
+                // An error status's response holds one of the proxy's few connections until closed.
+                (ex as WebException)?.Response?.Close();
                 M911LogError(M911OutputTarget.CONSOLE_AND_LOG, M911EventCategory.M911_SERVER, 
                              "Exception creating HttpWebRequest for Push Proxy client: uri: {0}, Exception {1}", uri, ex.Message);
             }
@@ -360,6 +362,8 @@ namespace Melvanor.Server
 
             catch (Exception ex)
             {
+                // An error status's response holds one of the proxy's few connections until closed.
+                (ex as WebException)?.Response?.Close();
                 M911LogError(M911OutputTarget.CONSOLE_AND_LOG, M911EventCategory.M911_SERVER,
                              "Exception from Push Proxy {0} for {1}, Exception {2}",
                              request.Host, MelvanorCode, ex.Message);
