@@ -55,6 +55,74 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void RepliesAndAlarmsOfRequestsSentAtOnceAllArrive()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                var clients = Enumerable.Range(0, 3).Select(i => new TestClient(ServerUnderTest.Port)).ToArray();
+                try
+                {
+                    System.Threading.Tasks.Parallel.For(0, clients.Length, i =>
+                    {
+                        TestClient client = clients[i];
+                        client.Stream.ReadTimeout = 20000;
+                        client.Request("/registerwithserver?address=burst" + i + "&deviceToken=tokenB&deviceType=MobileView");
+                        byte[] request = System.Text.Encoding.ASCII.GetBytes("GET /requestalarm?address=burst" + i + "&type=1 HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                        var received = new System.Text.StringBuilder();
+                        for (int n = 0; n < 6; n++)
+                        {
+                            client.Stream.Write(request, 0, request.Length);
+                            Thread.Sleep(50);
+                        }
+                        // Each request gets its reply and the bridge's active alarms, A101 among them.
+                        while (Count(received, "202 Accepted") < 6 || Count(received, "\"A101\"") < 6)
+                        {
+                            received.Append(client.Read());
+                        }
+                    });
+                }
+                finally
+                {
+                    Array.ForEach(clients, c => c.Dispose());
+                }
+            });
+        }
+
+        [Fact]
+        public void AReplyWaitsForTheServerMessageBeingWritten()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                using (var client = new TestClient(ServerUnderTest.Port))
+                {
+                    client.Request("/registerwithserver?address=flow8&deviceToken=tokenF8&deviceType=MobileView");
+                    // Larger than the loopback socket buffers: the write lasts until the client reads.
+                    string system = "\"" + new string('x', 16 << 20) + "\"";
+                    var message = System.Threading.Tasks.Task.Run(() => ValleVex.Singleton<M9ClientCommunications>.Instance.SendResponseToMobileClient("flow8", "/sendrefreshrequest", system, null, false));
+                    Thread.Sleep(1000);
+                    byte[] ping = System.Text.Encoding.ASCII.GetBytes("GET /pingrequest HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                    client.Stream.Write(ping, 0, ping.Length);
+                    Thread.Sleep(1000);
+
+                    long length = 0;
+                    for (string part = ""; !part.Contains("204 No Content"); length += part.Length)
+                    {
+                        part = client.Read();
+                    }
+                    Assert.True(message.Result);
+                    Assert.True(length > 16 << 20);
+                }
+            });
+        }
+
+        private static int Count(System.Text.StringBuilder text, string part)
+        {
+            return text.ToString().Split(new[] { part }, StringSplitOptions.None).Length - 1;
+        }
+
+        [Fact]
         public void AppleDeviceRegistersItsNotificationSound()
         {
             HostedDomain.Run(() =>

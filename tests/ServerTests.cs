@@ -200,8 +200,13 @@ namespace Melvanor.Tests
                     Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Request("/requestalarm?address=stranger&type=0"));
                 }
                 Assert.Equal("token1", M9ClientCommunications.GetDeviceInfo("phone1").deviceToken);
-                Assert.True(MobileDeviceAddressManagement.GetMobileDeviceData().ContainsKey("phone1") == false ||
-                            MobileDeviceAddressManagement.GetMobileDeviceData()["phone1"].mdd_sendSslStream != null);
+                // The closed connection stood under both addresses; neither is left.
+                Func<bool> left = () => new[] { "phone1", "stranger" }.Any(MobileDeviceAddressManagement.GetMobileDeviceData().ContainsKey);
+                for (int i = 0; i < 100 && left(); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.False(left());
             });
         }
 

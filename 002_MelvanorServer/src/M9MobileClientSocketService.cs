@@ -694,10 +694,12 @@ namespace Melvanor.Server
                 // Encode a string to send
                 byte[] x = Encoding.UTF8.GetBytes(response);
 
-                AsyncStateObject writeStateObj = new AsyncStateObject();
-                writeStateObj.sslStream = sendSslStream;
-
-                sendSslStream.BeginWrite(x, 0, x.Length, new AsyncCallback(processAsyncSend), writeStateObj);
+                // Written under the stream's lock, as the server's own messages are, so no two
+                // writes on one client's stream overlap.
+                lock (sendSslStream)
+                {
+                    sendSslStream.Write(x, 0, x.Length);
+                }
             }
             catch (ArgumentNullException e)
             {

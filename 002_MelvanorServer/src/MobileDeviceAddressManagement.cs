@@ -7,7 +7,7 @@ namespace Melvanor.Server
     {
         /// <summary>
         /// Static, so every instance and the static methods share one map keyed by device address;
-        /// nothing here locks it.
+        /// the methods here lock it, since every client's requests arrive on their own thread.
         /// </summary>
         private static Dictionary<string , MobileDeviceData> m_deviceData = new Dictionary<string, MobileDeviceData>();
 
@@ -17,14 +17,17 @@ namespace Melvanor.Server
         /// </summary>
         public void AddDeviceData( string address, MobileDeviceData mda )
         {
-            if ( m_deviceData.ContainsKey( address ) )
+            lock ( m_deviceData )
             {
-                m_deviceData.Remove( address );
-                m_deviceData.Add( address, mda );
-            }
-            else
-            {
-                m_deviceData.Add( address, mda );
+                if ( m_deviceData.ContainsKey( address ) )
+                {
+                    m_deviceData.Remove( address );
+                    m_deviceData.Add( address, mda );
+                }
+                else
+                {
+                    m_deviceData.Add( address, mda );
+                }
             }
         }
 
@@ -34,22 +37,28 @@ namespace Melvanor.Server
             if ( workSslStream == null )
                 return;
 
-            // Matches by reference on the send stream; only the first match is removed, and an
-            // unknown stream leaves the map unchanged.
+            // Matches by reference on the send stream; every match is removed (one stream may
+            // stand under several addresses), and an unknown stream leaves the map unchanged.
             string address = null;
 
-            foreach ( KeyValuePair<string, MobileDeviceData> mdd in m_deviceData )
+            lock ( m_deviceData )
             {
-                if ( mdd.Value.mdd_sendSslStream == workSslStream )
+                foreach ( KeyValuePair<string, MobileDeviceData> mdd in m_deviceData )
                 {
-                    address = mdd.Key;
-                    // Breaking before Remove is required, since changing the dictionary while
-                    // enumerating it throws.
-                    break;
+                    if ( mdd.Value.mdd_sendSslStream == workSslStream )
+                    {
+                        address = mdd.Key;
+                        // Breaking before Remove is required, since changing the dictionary while
+                        // enumerating it throws.
+                        break;
+                    }
+                }
+                if ( address != null )
+                {
+                    m_deviceData.Remove( address );
+                    RemoveDeviceData( workSslStream );
                 }
             }
-            if ( address != null )
-                m_deviceData.Remove( address );
         }
 
         public static SslStream GetDeviceSendSslStream( string address )
@@ -59,8 +68,9 @@ namespace Melvanor.Server
 
             MobileDeviceData mdd = null;
 
-            if ( m_deviceData.TryGetValue( address, out mdd ) == false )
-                return null;
+            lock ( m_deviceData )
+                if ( m_deviceData.TryGetValue( address, out mdd ) == false )
+                    return null;
 
             return mdd.mdd_sendSslStream;
         }
@@ -71,10 +81,13 @@ namespace Melvanor.Server
         /// </summary>
         public static string getDeviceAddress( SslStream sslStream )
         {
-            foreach ( KeyValuePair<string, MobileDeviceData> mdd in m_deviceData )
+            lock ( m_deviceData )
             {
-                if ( mdd.Value.mdd_sendSslStream == sslStream )
-                    return mdd.Key;
+                foreach ( KeyValuePair<string, MobileDeviceData> mdd in m_deviceData )
+                {
+                    if ( mdd.Value.mdd_sendSslStream == sslStream )
+                        return mdd.Key;
+                }
             }
 
             return null;

@@ -73,6 +73,8 @@ namespace AlarmBridge
                     {
                         Console.WriteLine("Callback to the server failed: {0}", ex.Message);
                         ((IClientChannel)server).Abort();
+                        // Under Mono the abort disposes the factory: the next callback needs a new one.
+                        factory = new ChannelFactory<ISasamatServer3>("SasamatServer3");
                     }
                 }
             }) { IsBackground = true }.Start();
