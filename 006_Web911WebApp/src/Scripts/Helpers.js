@@ -30,7 +30,10 @@ var Helpers = {
                 if (type === 'alarm' || type === 'report' || type === 'refresh_request') {
                     onNews(answer);
                 } else if (type === 'error' || type === 'error_fatal') {
-                    Helpers.showMessage(answer.respData);
+                    // The server sends its errors as JSON ({description, id, type}); the others are text.
+                    var error = answer.respData;
+                    try { error = $.parseJSON(error).description || error; } catch (e) { }
+                    Helpers.showMessage(error);
                 }
                 if (type !== 'error_fatal' && type !== 'cancellation' && type !== 'termination') {
                     Helpers.poll(eventType, element, 0, onNews);
