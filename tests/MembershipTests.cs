@@ -77,6 +77,8 @@ namespace Melvanor.Tests
                 MembershipUser user = Membership.GetUser("operator");
                 Assert.True(user.IsLockedOut);
                 Assert.False(Membership.ValidateUser("operator", "secret1"));
+                // A locked-out user's password is not reset: the old one logs in after the unlock.
+                Assert.Throws<MembershipPasswordException>(() => user.ResetPassword());
 
                 Assert.True(user.UnlockUser());
                 Assert.False(user.IsLockedOut);

@@ -514,9 +514,9 @@ namespace Melvanor.Server.Settings.Manager
 
             if (reportDetails.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                // The old name is kept as the selection target, so after a rename GetReportConfig
-                // falls back to the first entry unless the old name still exists.
-                m_selectedReportName = report.ReportName;
+                // The new name is the selection target, so after a rename GetReportConfig selects
+                // the renamed report.
+                m_selectedReportName = reportDetails.ReportName;
                 // An unchanged name updates the number in place.
                 if (reportDetails.ReportName == report.ReportName)
                      m_m9SQLiteInterface.UpdateReportConfig(reportDetails.ReportName, reportDetails.ReportNumber);

@@ -136,6 +136,11 @@ namespace Melvanor.Common.SQLite
             {
                 throw new NotSupportedException("Password reset is not enabled.");
             }
+            MembershipUser user = GetUser(username, false);
+            if (user != null && user.IsLockedOut)
+            {
+                throw new MembershipPasswordException("The user is locked out: " + username);
+            }
             string newPassword = Membership.GeneratePassword(Math.Max(NEW_PASSWORD_LENGTH, MinRequiredPasswordLength), MinRequiredNonAlphanumericCharacters);
             if (Execute("UPDATE Users SET Password=@password, LastPasswordChangedDate=@now WHERE Username=@name AND ApplicationName=@app",
                         "@password", HashPassword(newPassword), "@now", DateTime.Now, "@name", username) == 0)
