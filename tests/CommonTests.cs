@@ -175,15 +175,18 @@ namespace Melvanor.Tests
         public void EventQueueIsTrimmedByCountAndByAge()
         {
             string now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:");
+            // alarm1 and alarm2 share a second.
+            int[] seconds = { 0, 1, 1, 3, 4 };
             for (int i = 0; i < 5; i++)
             {
-                AddEvent("code1", "alarm" + i, now + i.ToString("00"));
+                AddEvent("code1", "alarm" + i, now + seconds[i].ToString("00"));
             }
             AddEvent("code2", "old", DateTime.UtcNow.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss"));
 
             Assert.True(m_store.RemoveExcessEventData("code1", 3));
             Assert.Equal(new[] { "alarm2", "alarm3", "alarm4" }, m_store.GetEventData("code1").Select(e => e.command).OrderBy(c => c));
             Assert.Equal("alarm4", m_store.GetLastEventData("code1").command);
+            Assert.Single(m_store.GetEventData("code2"));
 
             Assert.True(m_store.RemoveOldEventData(60));
             Assert.Empty(m_store.GetEventData("code2"));
@@ -262,6 +265,13 @@ namespace Melvanor.Tests
             Assert.Equal("remote.invalid", discoverer.GetPreferedEndpoint(category, true).Address.Uri.Host);
             Assert.Null(discoverer.GetPreferedEndpoint(new Category("system1", "Bridge")));
             Assert.Equal(new[] { "system7000" }, discoverer.GetAllSystems());
+
+            // Systems read while another thread refreshes the cache are all there.
+            var refreshing = System.Threading.Tasks.Task.Run(() => { for (int i = 0; i < 5000; i++) discoverer.Refresh(); });
+            while (!refreshing.IsCompleted)
+            {
+                Assert.Equal(new[] { "system7000" }, discoverer.GetAllSystems());
+            }
         }
 
         [Fact]

@@ -244,13 +244,16 @@ namespace Melvanor.Common
                 if ((target & M911OutputTarget.SYSTEM_LOG) != 0)
                 {
                     // Source is reassigned on the shared instance for every write, based on the
-                    // current m_appName.
-                    m_logSys.Source = M9_LOG_MELVANOR_SERVER_SOURCE;
-                    if (m_appName == EVENTLOG_SOURCE_MANAGER)
+                    // current m_appName; the lock keeps each write with the source it set.
+                    lock (logSysLock)
                     {
-                        m_logSys.Source = M9_LOG_MELVANOR_MANAGER_SOURCE;
+                        m_logSys.Source = M9_LOG_MELVANOR_SERVER_SOURCE;
+                        if (m_appName == EVENTLOG_SOURCE_MANAGER)
+                        {
+                            m_logSys.Source = M9_LOG_MELVANOR_MANAGER_SOURCE;
+                        }
+                        m_logSys.WriteEntry(output, type);
                     }
-                    m_logSys.WriteEntry(output, type);
                 }
             }
             catch (ArgumentNullException ane)
@@ -324,12 +327,15 @@ namespace Melvanor.Common
                }
                 if ((target & M911OutputTarget.SYSTEM_LOG) != 0)
                 {
-                    m_logSys.Source = M9_LOG_MELVANOR_SERVER_SOURCE;
-                    if (m_appName == EVENTLOG_SOURCE_MANAGER)
+                    lock (logSysLock)
                     {
-                        m_logSys.Source = M9_LOG_MELVANOR_MANAGER_SOURCE;
+                        m_logSys.Source = M9_LOG_MELVANOR_SERVER_SOURCE;
+                        if (m_appName == EVENTLOG_SOURCE_MANAGER)
+                        {
+                            m_logSys.Source = M9_LOG_MELVANOR_MANAGER_SOURCE;
+                        }
+                        m_logSys.WriteEntry(output, type);
                     }
-                    m_logSys.WriteEntry(output, type);
                 }
             }
             catch (Exception e)
@@ -379,6 +385,7 @@ namespace Melvanor.Common
         /// methods.
         /// </summary>
         private static object consoleLock = new object();
+        private static object logSysLock = new object();
 
     }
 }

@@ -716,12 +716,11 @@ namespace Melvanor.Common.SQLite
             conn.Open();
             try
             {
-                // Deletes every row, for any address, whose dateEntered is at or before the row
-                // found at position @maxQueue among this address's newest-first rows. With a limit
-                // of 3 and rows at 10:00, 10:01, 10:02, 10:03 and 10:04, the subquery finds 10:01.
-                // When the address has no more than @maxQueue rows, the subquery gives NULL and
-                // nothing is deleted.
-                string txtSQLQuery = "DELETE FROM M9EventData WHERE dateEntered<=( SELECT dateEntered FROM M9EventData WHERE address=@address ORDER BY dateEntered DESC LIMIT -1 OFFSET @maxQueue )";
+                // Deletes this address's rows other than its @maxQueue newest (rows of the same
+                // second are ordered by insertion). With a limit of 3 and rows at 10:00, 10:01,
+                // 10:02, 10:03 and 10:04, the rows of 10:00 and 10:01 go. Other addresses' rows
+                // stay, and an address with no more than @maxQueue rows keeps them all.
+                string txtSQLQuery = "DELETE FROM M9EventData WHERE address=@address AND rowid NOT IN ( SELECT rowid FROM M9EventData WHERE address=@address ORDER BY dateEntered DESC, rowid DESC LIMIT @maxQueue )";
                 using (SQLiteCommand cmd = new SQLiteCommand(txtSQLQuery, conn))
                 {
                     cmd.CommandText = txtSQLQuery;
@@ -891,7 +890,7 @@ namespace Melvanor.Common.SQLite
                         conn.Open();
                         using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
                         {
-                            cmd.ExecuteReader();                                     
+                            cmd.ExecuteNonQuery();
                         }
                     }
                 }
@@ -920,7 +919,7 @@ namespace Melvanor.Common.SQLite
                     string updateScmd = "ALTER TABLE M9DeviceInfo ADD COLUMN notificationSound VARCHAR (255) NOT NULL DEFAULT \"default\";";
                     using (SQLiteCommand cmd = new SQLiteCommand(updateScmd, conn))
                     {
-                        cmd.ExecuteReader();
+                        cmd.ExecuteNonQuery();
                     }
                 }
             }

@@ -162,12 +162,11 @@ namespace TELTATRA.BusinessCore.Helpers {
                         RefreshMyAddresses();
                     }
 
-                    #region Returns all endpoints that follow the leading ones on my machine
-                    // SkipWhile drops only the leading run of local endpoints. A local endpoint
-                    // that comes after a remote one is still returned. Returns null, not an empty
-                    // list, when there are no endpoints.
-                    endpointResult = endpoints.SkipWhile(o => DiscoveryHelper.MatchesHost(o.Address.ToString(), MyAddresses.ToArray())).ToList();
-                    #endregion Returns all endpoints that follow the leading ones on my machine
+                    #region Returns all endpoints that are not on my machine
+                    // Every local endpoint is left out, wherever it stands in the list. Returns
+                    // null, not an empty list, when there are no endpoints.
+                    endpointResult = endpoints.Where(o => !DiscoveryHelper.MatchesHost(o.Address.ToString(), MyAddresses.ToArray())).ToList();
+                    #endregion Returns all endpoints that are not on my machine
                 }
             }
             return endpointResult;
@@ -231,12 +230,13 @@ namespace TELTATRA.BusinessCore.Helpers {
         }
 
         public List<string> GetAllSystems() {
-            // This runs without taking _cacheLock, unlike the other readers.
-            if (CacheIsEmptyOrStale()) {
-                Refresh();
-            }
+            lock (_cacheLock) {
+                if (CacheIsEmptyOrStale()) {
+                    Refresh();
+                }
 
-            return _cache.Keys.Select(category => category.System).Distinct().ToList();
+                return _cache.Keys.Select(category => category.System).Distinct().ToList();
+            }
         }
     }
 }
