@@ -345,6 +345,7 @@ namespace Melvanor.Server.Settings.Manager
                 return false;
             }
 
+            labelMelvanorCode.ForeColor = Color.Black;
             return true;
         }
 

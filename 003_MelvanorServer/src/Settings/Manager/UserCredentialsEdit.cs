@@ -108,8 +108,8 @@ namespace Melvanor.Server.Settings.Manager
                 DialogResult = DialogResult.OK;
             }
 
-            // Save unlock changes.
-            if (UnlockUser.Checked == true)
+            // Save unlock changes; an empty code keeps the dialog open with its error.
+            if (UnlockUser.Checked == true && _melvanorCode != "")
             {
                 // The same duplicate check runs on the unlock path, so ticking unlock cannot close
                 // the dialog with a code assigned elsewhere.
@@ -130,6 +130,7 @@ namespace Melvanor.Server.Settings.Manager
                 labelErrorMessage.Text = "Mobile-911 Code cannot be empty.";
                 return false;
             }
+            labelMelvanorCode.ForeColor = Color.Black;
             return true;
         }
 
@@ -150,12 +151,11 @@ namespace Melvanor.Server.Settings.Manager
         }
 
         /// <summary>
-        /// Set on every toggle, so checking and then unchecking still leaves UserLockedChanged
-        /// true.
+        /// Follows the box, so checking and then unchecking leaves UserLockedChanged false.
         /// </summary>
         private void UnlockUser_CheckedChanged(object sender, EventArgs e)
         {
-            _userLockedChanged = true;
+            _userLockedChanged = UnlockUser.Checked;
         }
 
         #region Windows Form Designer generated code
