@@ -55,7 +55,7 @@ namespace Melvanor.Tests
                 conn.Open();
                 new SQLiteCommand("INSERT OR REPLACE INTO ReportConfig (ReportName, ReportNumber) VALUES ('Tank levels', 1), ('Shift summary', 2)", conn).ExecuteNonQuery();
             }
-            for (int user = 1; user <= 9; user++)
+            for (int user = 1; user <= 10; user++)
             {
                 Process.Start("bash", string.Format("\"{0}/add-user.sh\" webuser{1} secret1 webapp{1} \"{2}\"", project, user, db)).WaitForExit();
             }
@@ -216,6 +216,19 @@ namespace Melvanor.Tests
             {
                 LoggedIn(1);
                 Assert.Equal(Melvanor.Server.MobileClientService.PLATFORM_WEB911, Melvanor.Server.M9ClientCommunications.GetDeviceInfo("webapp1").deviceType);
+            });
+        }
+
+        [Fact]
+        public void LoginWithALocalReturnAddressRegistersAndGoesThere()
+        {
+            HostedDomain.Run(() =>
+            {
+                SiteUnderTest.Start();
+                var client = new SiteClient();
+                client.Get("");
+                Assert.Contains(">Tank levels</option>", client.Post("Account/Login?returnUrl=%2FReport", "UserName", "webuser10", "Password", "secret1"));
+                Assert.Equal("/Report", client.Url);
             });
         }
 

@@ -50,14 +50,6 @@ namespace Web911.WebApp.Controllers
                         Logging.LogInfoMessage("User {0} validated.", model.UserName);
                         FormsAuthentication.SetAuthCookie(model.UserName, false);
 
-                        // Checked only after the auth cookie is set, so a local returnUrl skips
-                        // the client code lookup and leaves ClientID and UserName as the empty
-                        // strings set by the GET action.
-                        if (Url.IsLocalUrl(returnUrl))
-                        {
-                            return Redirect(returnUrl);
-                        }
-
                         DatabaseHelpers helper = new DatabaseHelpers();
                         helper.Initialize();
                         string clientID = helper.GetUserMelvanorCode(model.UserName);
@@ -78,9 +70,10 @@ namespace Web911.WebApp.Controllers
                             // this client.
                             Session["LOAKey"] = clientID + "-LOAValue";
                             // Data registration needs both the client code and this session's ID,
-                            // which is also the pair LogOff uses to stop the feed.
+                            // which is also the pair LogOff uses to stop the feed. It goes on to a
+                            // local returnUrl once the data client is open.
                             return RedirectToAction("ServerRegistration", "AsyncServerRegistration", 
-                                new { clientID = clientID, sessionID = Session.SessionID  });
+                                new { clientID = clientID, sessionID = Session.SessionID, returnUrl = returnUrl  });
                         }
                     }
                     else

@@ -29,12 +29,17 @@ namespace Web911.WebApp.Controllers
             public DateTime time;
         }
         private static Dictionary<string, EventManager> EventManagerInstance;
+        // Requests and their callbacks on other threads change EventManagerInstance under this lock.
+        private static readonly object EventManagerLock = new object();
 
         public AsyncEventController()
         {
-            if (AsyncEventController.EventManagerInstance == null)
+            lock (EventManagerLock)
             {
-                AsyncEventController.EventManagerInstance = new Dictionary<string, EventManager>();
+                if (AsyncEventController.EventManagerInstance == null)
+                {
+                    AsyncEventController.EventManagerInstance = new Dictionary<string, EventManager>();
+                }
             }
         }
 
@@ -43,15 +48,18 @@ namespace Web911.WebApp.Controllers
             try
             {
                 string EMID = clientID + sessionID;
-                if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                lock (EventManagerLock)
                 {
-                    if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                    if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
                     {
-                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
-                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
-                        AsyncEventController.EventManagerInstance[EMID].eventType = "cancellation_event";
-                        AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
-                        Logging.LogDebugMessage("Subscription cancelled for {0} - {1}", clientID, sessionID);
+                        if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                        {
+                            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
+                            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
+                            AsyncEventController.EventManagerInstance[EMID].eventType = "cancellation_event";
+                            AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                            Logging.LogDebugMessage("Subscription cancelled for {0} - {1}", clientID, sessionID);
+                        }
                     }
                 }
 
@@ -75,26 +83,29 @@ namespace Web911.WebApp.Controllers
 
 
             string EMID = clientID + sessionID;
-            if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
-            {
-                if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
-                {
-                    AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
-                    AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
-                    AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
-                    Logging.LogDebugMessage("CLIENT {0}: Subscription cancelled", clientID);
-                }
-            }
-            else
-            {
-                AsyncEventController.EventManagerInstance.Add(EMID, new EventManager());
-            }
-
             CancellationTokenSource myCancellationTokenSource = new CancellationTokenSource();
-            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource = myCancellationTokenSource;
-            AsyncEventController.EventManagerInstance[EMID].eventType = eventType;
-            AsyncEventController.EventManagerInstance[EMID].isCancelled = false;
-            AsyncEventController.EventManagerInstance[EMID].time = System.DateTime.Now;
+            lock (EventManagerLock)
+            {
+                if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                {
+                    if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                    {
+                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
+                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
+                        AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                        Logging.LogDebugMessage("CLIENT {0}: Subscription cancelled", clientID);
+                    }
+                }
+                else
+                {
+                    AsyncEventController.EventManagerInstance.Add(EMID, new EventManager());
+                }
+
+                AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource = myCancellationTokenSource;
+                AsyncEventController.EventManagerInstance[EMID].eventType = eventType;
+                AsyncEventController.EventManagerInstance[EMID].isCancelled = false;
+                AsyncEventController.EventManagerInstance[EMID].time = System.DateTime.Now;
+            }
 
 
             Logging.LogDebugMessage("CLIENT {0}: Thread count inc = {1}", clientID, Interlocked.Increment(ref AsyncEventController.threadCount));
@@ -122,12 +133,15 @@ namespace Web911.WebApp.Controllers
                         _resptype = _obj.respType;
 
 
-                        if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                        lock (EventManagerLock)
                         {
-                            if ((_resptype == "cancellation") && (AsyncEventController.EventManagerInstance[EMID].eventType == "cancellation_event"))
+                            if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
                             {
-                                _resptype = "termination";
-                                AsyncEventController.EventManagerInstance.Remove(EMID);
+                                if ((_resptype == "cancellation") && (AsyncEventController.EventManagerInstance[EMID].eventType == "cancellation_event"))
+                                {
+                                    _resptype = "termination";
+                                    AsyncEventController.EventManagerInstance.Remove(EMID);
+                                }
                             }
                         }
 

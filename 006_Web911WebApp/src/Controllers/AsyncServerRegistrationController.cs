@@ -35,7 +35,7 @@ namespace Web911.WebApp.Controllers
 		// GET /AsyncServerRegisration/ServerRegistration/?clientID
 		[SessionExpire]
 		[NoAsyncTimeout]
-		public void ServerRegistrationAsync(string clientID, string sessionID)
+		public void ServerRegistrationAsync(string clientID, string sessionID, string returnUrl = null)
 		{
 			Logging.LogDebugMessage("CLIENT {0} - ServerRegistrationAsync called.", clientID);
 			Logging.LogDebugMessage("CLIENT {0} - Started new worker thread for channel open.", clientID);
@@ -66,6 +66,7 @@ namespace Web911.WebApp.Controllers
 					AsyncManager.Parameters["connected"] = openComplete.connected;
 					AsyncManager.Parameters["clientID"] = clientID;
 					AsyncManager.Parameters["message"] = openComplete.message;
+					AsyncManager.Parameters["returnUrl"] = returnUrl;
 					AsyncManager.OutstandingOperations.Decrement();
 				})
 			);
@@ -79,7 +80,7 @@ namespace Web911.WebApp.Controllers
 
 		// this method is called after the asynchronous operation has signaled completion. The values
 		// placed in AsyncManager.Parameters are passed to this action method
-		public ActionResult ServerRegistrationCompleted(bool connected, string clientID, string message)
+		public ActionResult ServerRegistrationCompleted(bool connected, string clientID, string message, string returnUrl)
 		{
 			// Mono runs this on the thread that signalled completion, without the request's
 			// context, and views are found only with it.
@@ -87,6 +88,10 @@ namespace Web911.WebApp.Controllers
 			Logging.LogDebugMessage("Server reg dec Thread count = {0}", Interlocked.Decrement(ref threadCount));
 			if (connected)
 			{
+				if (Url.IsLocalUrl(returnUrl))
+				{
+					return Redirect(returnUrl);
+				}
 				return RedirectToAction("Summary", "Alarm", new {clientID = clientID});
 			}
 

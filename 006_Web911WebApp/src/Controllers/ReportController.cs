@@ -52,8 +52,10 @@ namespace Web911.WebApp.Controllers
             string ClientID = (string)Session["ClientID"];
             ReportRepository repo = Singleton<Repository>.Instance.ReportRepositories[ClientID];
             List<ReportConfigItem> rConfigList = repo.FindReportConfigs();
-            // Find returns null when no report has this name, and the next line then throws.
+            // Find returns null when no report has this name; the page is then shown with none chosen.
             ReportConfigItem item = rConfigList.Find(m => m.ReportName == reportName);
+            if (item == null)
+                return RedirectToAction("Index");
             int reportNumber = item.ReportNumber;
             // Clears the stored results before the page is rebuilt, so the view always starts with
             // an empty report list.
