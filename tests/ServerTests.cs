@@ -211,6 +211,26 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void FirstLinesWithoutASecondPartAreRefused()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                using (var client = new TestClient(ServerUnderTest.Port))
+                {
+                    foreach (string line in new[] { "HTTP/1.1", "GET" })
+                    {
+                        byte[] request = Encoding.ASCII.GetBytes(line + "\r\n\r\n");
+                        client.Stream.Write(request, 0, request.Length);
+                        Thread.Sleep(500);
+                    }
+                    // The version line alone gets no answer; the GET alone gets a 400.
+                    Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Read());
+                }
+            });
+        }
+
+        [Fact]
         public void StoredEventsArePurgedByAgeAndTrimmedByCount()
         {
             HostedDomain.Run(() =>

@@ -620,7 +620,7 @@ namespace Melvanor.Server
                 if (firstHeader[0].Trim() == "GET")
                 {
                     retRequest.status = "GET_DATA_ERROR";
-                    string command = checkCommand(firstHeader[1].Trim());
+                    string command = firstHeader.Length > 1 ? checkCommand(firstHeader[1].Trim()) : null;
 
                     if (command != null)
                     {
@@ -638,7 +638,7 @@ namespace Melvanor.Server
                 }
                 else if (firstHeader[0].Trim() == "HTTP/1.1")
                 {
-                    if (firstHeader[1].Trim() != "200")
+                    if (firstHeader.Length < 2 || firstHeader[1].Trim() != "200")
                     {
                         M911LogError(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.WebCommunications, "Received an invalid response handshake from client.");
                     }
