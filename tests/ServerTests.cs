@@ -198,10 +198,11 @@ namespace Melvanor.Tests
                     Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Request("/registerwithserver?address=phone1&deviceType=Apple"));
                     Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Request("/launchmissiles?address=phone1"));
                     Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Request("/requestalarm?address=stranger&type=0"));
+                    Assert.StartsWith("HTTP/1.1 201 Created", client.Request("/registerwithserver?address=phone1b&deviceToken=token1b&deviceType=Apple"));
                 }
                 Assert.Equal("token1", M9ClientCommunications.GetDeviceInfo("phone1").deviceToken);
                 // The closed connection stood under both addresses; neither is left.
-                Func<bool> left = () => new[] { "phone1", "stranger" }.Any(MobileDeviceAddressManagement.GetMobileDeviceData().ContainsKey);
+                Func<bool> left = () => new[] { "phone1", "phone1b" }.Any(MobileDeviceAddressManagement.GetMobileDeviceData().ContainsKey);
                 for (int i = 0; i < 100 && left(); i++)
                 {
                     Thread.Sleep(100);
@@ -226,6 +227,24 @@ namespace Melvanor.Tests
                     }
                     // The version line alone gets no answer; the GET alone gets a 400.
                     Assert.StartsWith("HTTP/1.1 400 Bad Request", client.Read());
+                }
+            });
+        }
+
+        [Fact]
+        public void AClientCannotActOrUnregisterUnderAnotherClientsAddress()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                using (var owner = new TestClient(ServerUnderTest.Port))
+                using (var other = new TestClient(ServerUnderTest.Port))
+                {
+                    owner.Request("/registerwithserver?address=owner1&deviceToken=tokenO1&deviceType=MobileView");
+                    other.Request("/registerwithserver?address=other1&deviceToken=tokenO2&deviceType=MobileView");
+                    Assert.StartsWith("HTTP/1.1 400", other.Request("/requestalarm?address=owner1&type=0"));
+                    Assert.StartsWith("HTTP/1.1 400", other.Request("/unregisterwithserver?address=owner1"));
+                    Assert.NotNull(M9ClientCommunications.GetDeviceInfo("owner1"));
                 }
             });
         }

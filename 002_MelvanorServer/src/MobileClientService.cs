@@ -141,7 +141,19 @@ namespace Melvanor.Server
             // all other requests until we determine if the client is registered.
             if (requestName == "registerwithserver")
             {
-                return handleRegisterWithServer(requestParms, address) == ClientRequestStatus.OK ? ClientRequestStatus.OK : ClientRequestStatus.BAD_REQUEST;
+                if (handleRegisterWithServer(requestParms, address) != ClientRequestStatus.OK)
+                {
+                    return ClientRequestStatus.BAD_REQUEST;
+                }
+                // A registration binds the address to the connection it came on.
+                AddDeviceData(address, mda);
+                return ClientRequestStatus.OK;
+            }
+
+            // Any other request is taken only on the connection its address was registered on.
+            if (MobileDeviceAddressManagement.GetDeviceSendSslStream(address) != mda.mdd_sendSslStream)
+            {
+                return ClientRequestStatus.BAD_REQUEST;
             }
 
             // Check to see if we are receiving a request to UNregister a device.
@@ -216,7 +228,6 @@ namespace Melvanor.Server
                 {
                     return null;
                 }
-                AddDeviceData(address, mda);
 
                 return address;
             }
