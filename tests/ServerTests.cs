@@ -137,7 +137,7 @@ namespace Melvanor.Tests
         {
             m_tcp = new TcpClient("127.0.0.1", port);
             Stream = new SslStream(m_tcp.GetStream(), false, (sender, certificate, chain, errors) => true);
-            Stream.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls, false);
+            Stream.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls12, false);
             Stream.ReadTimeout = 45000;
         }
 

@@ -222,7 +222,7 @@ namespace Melvanor.Server
                 //
                 // authenticate client using certificate
                 //
-                sslStream.BeginAuthenticateAsServer(serverCertificate, false, SslProtocols.Tls, true,
+                sslStream.BeginAuthenticateAsServer(serverCertificate, false, SslProtocols.Tls12, true,
                                                     new AsyncCallback(ProcessAsyncAuthenticateAsServer), state);
                 return true;
             }
