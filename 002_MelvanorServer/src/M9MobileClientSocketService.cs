@@ -281,6 +281,7 @@ namespace Melvanor.Server
 
                 SslStream ssl = state.sslStream;
                 M911LogInformation(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.General, "ProcessAsyncAuthenticateAsServer got sslStream");
+                ssl.EndAuthenticateAsServer(result); // throws if the handshake failed
 
                 M9X509Certificate.DisplayAuthenticatedStreamProperties(ssl);
                 ssl.WriteTimeout = 5000; // in milliseconds
@@ -299,6 +300,7 @@ namespace Melvanor.Server
                     M911LogError(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.WebSecurity,
                                 "Inner exception: {0}", e.InnerException.Message);
                 }
+                ((AsyncStateObject)result.AsyncState).sslStream.Close();
             }
         }
 
