@@ -72,6 +72,7 @@ namespace Melvanor.Server
                 if (_healthRequestors.ContainsKey(address))
                 {
                     _healthRequestors[address].Abort();
+                    _healthRequestors[address].Dispose();
                     if (M911LogInformation != null)
                     {
                         M911LogInformation(M911OutputTarget.File | M911OutputTarget.Display, M911EventCategory.BridgeServices,

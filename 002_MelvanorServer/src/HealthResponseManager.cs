@@ -18,6 +18,7 @@ namespace Melvanor.Server
         private readonly Dictionary<string, HealthResponse> _responses;
         private System.Timers.Timer _timeoutTimer;
         private readonly object _lock;
+        private volatile bool _ended;
         private M911StatusAndDiagnostics M911LogInformation;
 
         private string Address { get; set; }
@@ -42,7 +43,14 @@ namespace Melvanor.Server
                 // Fires once; the timeout is a single deadline, not a repeating check.
                 _timeoutTimer.AutoReset = false;
                 _timeoutTimer.Elapsed += TimedOut;
-                _timeoutTimer.Start();
+                // With no system left to answer (none found or none reached) the reply goes at once.
+                if(AllReceived)
+                {
+                    _ended = true;
+                    SendResponseToClient();
+                }
+                else
+                    _timeoutTimer.Start();
             }
         }
 
@@ -61,6 +69,9 @@ namespace Melvanor.Server
 
             lock(_lock)
             {
+                if(_ended)
+                    return;
+
                 // The indexer overwrites, so a repeated reply replaces the earlier one, and a
                 // reply from a system not in the request list is added as a new entry.
                 _responses[system] = new HealthResponse(system, false)
@@ -94,6 +105,7 @@ namespace Melvanor.Server
 
         public void Abort()
         {
+            _ended = true;
             _timeoutTimer.Stop();
         }
         #endregion
@@ -149,6 +161,11 @@ namespace Melvanor.Server
         {
             lock(_lock)
             {
+                // A tick queued before the request ended or was replaced does nothing.
+                if(_ended)
+                    return;
+                _ended = true;
+
                 if(M911LogInformation != null)
                     M911LogInformation(M911OutputTarget.File,
                     M911EventCategory.Advanced,
@@ -156,9 +173,11 @@ namespace Melvanor.Server
 
                 // On timeout, every system still awaited is reported as an error.
                 SendResponseToClient(true);
-
-                HealthManager.Singleton.TerminateRequest(Address);
             }
+
+            // Outside this request's lock: the health manager takes its own lock first and then
+            // this one when a reply arrives, so holding both here the other way round deadlocks.
+            HealthManager.Singleton.TerminateRequest(Address);
         }
 
         private void SendResponseToClient(bool noResponseIsError = false)
