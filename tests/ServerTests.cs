@@ -250,6 +250,46 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void APushRefusedForItsDataIsNotSentAgain()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                // A proxy that answers every push with the refusal's status text on a 200.
+                var proxy = new System.Net.HttpListener();
+                proxy.Prefixes.Add("http://127.0.0.1:59322/");
+                proxy.Start();
+                int pushes = 0;
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    while (proxy.IsListening)
+                    {
+                        var context = proxy.GetContext();
+                        Interlocked.Increment(ref pushes);
+                        context.Response.StatusDescription = M9PushNotification.Description(M9PushNotification.PROTOCOL_STATUS_PUSH_FAILED);
+                        context.Response.Close();
+                    }
+                });
+                M9ServerConfiguration.PushProxyServers.ForEach(p => p.ppsPort = 59322);
+                try
+                {
+                    M9ClientCommunications.AddDeviceInfo("phone9", "token9", "Apple");
+                    var push = System.Threading.Tasks.Task.Run(() => ValleVex.Singleton<M9ClientCommunications>.Instance.SendResponseToMobileClient("phone9", "/sendalarmmessage", "{}", "Fan 2 stopped", true));
+                    Assert.True(push.Wait(10000));
+                    Assert.Equal(1, pushes);
+                }
+                finally
+                {
+                    for (int i = 0; i < ServerUnderTest.PROXY_PORTS.Length; i++)
+                    {
+                        M9ServerConfiguration.PushProxyServers[i].ppsPort = ServerUnderTest.PROXY_PORTS[i];
+                    }
+                    proxy.Stop();
+                }
+            });
+        }
+
+        [Fact]
         public void StoredEventsArePurgedByAgeAndTrimmedByCount()
         {
             HostedDomain.Run(() =>

@@ -48,8 +48,8 @@ namespace Melvanor.Server
             public string queuedSendMessage;
             public int queuedSendCount;
             /// <summary>
-            /// Set when a resend succeeds. Sent items are removed after the resend pass and not
-            /// during the loop.
+            /// Set when the proxy answers a resend (delivered or refused with a 400). Sent items
+            /// are removed after the resend pass and not during the loop.
             /// </summary>
             public bool queuedPushSent;
         }
@@ -338,18 +338,17 @@ namespace Melvanor.Server
             {
                 response = (HttpWebResponse)request.GetResponse();
 
-                // A 400 is logged with the full request data and returns true, so the caller's
-                // loop sends the same push again.
+                // A 400 is logged with the full request data. The proxy refuses the same data
+                // again, so the push is not resent: it counts as answered, like a delivered one.
                 if (response.StatusDescription.Equals(M9PushNotification.Description("400")))
                 {
                     M911LogError(M911OutputTarget.CONSOLE_AND_LOG, M911EventCategory.M911_SERVER,
                                  "Error with push request. Possible problem with request data: \nMelvanor Code = {0}\nBadge = {1}\nAlarm Message = {2}\nSound = {3}\nPlatform = {4}\nDevice Token = {5}\n",
                                  MelvanorCode, pnBadge, pnMessage, pnSound, pnPlatform, deviceToken);
-                    return true;
                 }
 
-                // Marks the queued entry for this device as delivered. The mark lets the resend
-                // pass drop the entry.
+                // Marks the queued entry for this device as answered (delivered or refused). The
+                // mark lets the resend pass drop the entry.
                 foreach (var item in m_pushProxyFailover.queuedPushes)
                 {
                     if (item.queuedSendAddress == MelvanorCode)
