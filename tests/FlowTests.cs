@@ -216,6 +216,8 @@ namespace Melvanor.Tests
                     client.Request("/registerwithserver?address=flow6&deviceToken=tokenF6&deviceType=MobileView");
                     client.Request("/reportrequest?address=flow6&reportNumber=9");
                     client.Request("/reportitemrequest?address=flow6&reportNumber=1&itemNumber=7");
+                    // Report 1's items answer the whole report, not the missing item 7.
+                    client.Request("/reportrequest?address=flow6&reportNumber=1");
                     string errors = client.ReadUntil(null, "Bad 411 Report Number Requested:9", "Bad 411 Report Item Requested:7");
                     Assert.Contains("POST /senderrormessage HTTP/1.1", errors);
                 }

@@ -33,7 +33,7 @@ namespace Melvanor.Server
 
         public void InformReportResponse(string address, int reportNumber, int itemNumber)
         {
-            foreach (ReportRequest request in _outstandingRequests.Where(o => o.Address == address && o.ReportNumber == reportNumber))
+            foreach (ReportRequest request in _outstandingRequests.Where(o => o.Address == address && o.ReportNumber == reportNumber && (o.ReportItem == -1 || o.ReportItem == itemNumber)))
             {
                 request.MarkReceived();
             }
