@@ -105,12 +105,12 @@ namespace Melvanor.Server {
 			Console.WriteLine("Type 'help' for Melvanor service commands.");
 			while (run) {
 				prompt();
-				// ReadLine returns null once input is closed; null matches no case, so the loop
-				// keeps prompting and never exits on its own.
+				// ReadLine returns null once input is closed; that ends the loop as quit does.
 				string inputString = Console.ReadLine();
 				// Matching is exact and case sensitive; any input not listed, including an empty
 				// line, is ignored and the prompt is shown again.
 				switch (inputString) {
+					case null:
 					case "q":
 					case "qu":
 					case "qui":
@@ -431,7 +431,7 @@ namespace Melvanor.Server {
 					foreach(KeyValuePair<String, MobileDeviceData> kvp in clients) {
 						count++;
 						Console.WriteLine("{0}: device ID - {1}, time - {2}, stream is authenticated - {3}",
-								count, kvp.Key, kvp.Value.mdd_startRequestTime, kvp.Value.mdd_sendSslStream.IsServer);
+								count, kvp.Key, kvp.Value.mdd_startRequestTime, kvp.Value.mdd_sendSslStream.IsAuthenticated);
 					}
 					Console.WriteLine();
 				}

@@ -453,7 +453,7 @@ namespace Melvanor.Server
                 Decoder decoder = Encoding.UTF8.GetDecoder();
                 Char[] chars = new Char[decoder.GetCharCount(state.buffer, 0, bytes)];
                 decoder.GetChars(state.buffer, 0, bytes, chars, 0);
-                state.sb.Append(Encoding.ASCII.GetString(state.buffer, 0, bytes));
+                state.sb.Append(chars);
 
                 //
                 // Check for end-of-message indicator ('\r\n\r\n')

@@ -36,13 +36,11 @@ namespace Melvanor.Server
         public static bool startServices()
         {
             // Initialization runs in parallel with Run, so it can call Stop on the service object
-            // if it fails.
+            // if it fails; the object is made before that thread starts.
+            m_thisService = new M9Service();
             Thread initServicesThread = new Thread(new ThreadStart(initServices));
             initServicesThread.Start();
 
-            // This assignment can happen after initServices has already started on the other
-            // thread.
-            m_thisService = new M9Service();
             Run(m_thisService);   // call ServiceBase.Run to initialize M9Service
 
             stopCommunicationsServices();
@@ -135,15 +133,15 @@ namespace Melvanor.Server
         }
 
         /// <summary>
-        /// Assumes initialization got as far as creating the client service and database. If it did
-        /// not, these calls throw.
+        /// Initialization may have stopped before creating the client service or database; what
+        /// was not created is skipped.
         /// </summary>
         private static void stopCommunicationsServices()
         {
             SasamatService.StopSasamatService();
-            m_mobileClientService.StopMobileClientService();
+            m_mobileClientService?.StopMobileClientService();
             M9ClientCommunications.RemoveTimers();
-            m_m9SQLiteInterface.closeSQL();
+            m_m9SQLiteInterface?.closeSQL();
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Melvanor.Server
         /// Cleared while the queue is being resent, so a timer tick that lands during a resend
         /// skips its pass.
         /// </summary>
-        private bool m_allowResend = true;
+        private volatile bool m_allowResend = true;
 
         /// <summary>
         /// One pending push per device code. Only the latest message and event count are kept for
@@ -594,7 +594,6 @@ namespace Melvanor.Server
         {
             if (m_allowResend)
             {
-                m_pushProxyFailover.firstPushProxyIndex = m_pushProxyFailover.currentPushProxyIndex;
                 resendQueuedPushes();
             }
         }
@@ -607,6 +606,8 @@ namespace Melvanor.Server
                                "Fail-over timer elapsed: Resend queued pushes -- {0}", m_pushProxyFailover.queuedPushes.Count);
 
                 m_allowResend = false;
+                // Set under the lock, as failOver reads it.
+                m_pushProxyFailover.firstPushProxyIndex = m_pushProxyFailover.currentPushProxyIndex;
 
                 foreach (var item in m_pushProxyFailover.queuedPushes)
                 {

@@ -7,12 +7,14 @@ namespace Melvanor.Server.SasamatBridge {
         
         void System.IDisposable.Dispose() {
             if ((this.State == System.ServiceModel.CommunicationState.Faulted)) {
+                this.Abort();
                 return;
             }
             try {
                 this.Close();
             }
             catch (System.Exception) {
+                this.Abort();
             }
         }
 
