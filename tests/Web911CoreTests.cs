@@ -1,11 +1,19 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Melvanor.Server;
 using ValleVex;
 using Web911.Core.Data;
 using Web911.Core.Events;
+using Web911.Core.M9Comms;
 using Web911.Core.Models;
 using Xunit;
 
@@ -131,6 +139,29 @@ namespace Melvanor.Tests
                 repository.StopDataClient("web6", "session-web6");
                 Assert.False(repository.IsClientConnected("web6"));
                 Assert.True(SpinWait.SpinUntil(() => M9ClientCommunications.GetDeviceInfo("web6") == null, 20000));
+            });
+        }
+
+        [Fact]
+        public void DefaultClientTakesTls12AndSendsAPlainRequestLine()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var results = new BlockingCollection<SecureConnectionResults>();
+                new SecureStreamClient((sender, r) => results.Add(r), (sender, c, chain, errors) => true)
+                    .BeginConnection("127.0.0.1", (IPEndPoint)listener.LocalEndpoint, "s1", new TcpClient());
+                using (var server = new SslStream(listener.AcceptTcpClient().GetStream()))
+                {
+                    // The listener offers TLS 1.0 as well; the client must take 1.2.
+                    server.AuthenticateAsServer(new X509Certificate2(Path.Combine(ServerUnderTest.Folder, "pushproxyclient.pfx"), ""), false, SslProtocols.Tls | SslProtocols.Tls12, false);
+                    Assert.Equal(SslProtocols.Tls12, server.SslProtocol);
+                    Singleton<M911SendInterface>.Instance.SendRequestToServer(results.Take().SecureStream, "/RequestAlarm?address=web9&type=0");
+                    Assert.Equal("GET /RequestAlarm?address=web9&type=0 HTTP/1.1", new StreamReader(server).ReadLine());
+                }
+                listener.Stop();
             });
         }
 

@@ -28,7 +28,7 @@ namespace Web911.Core.M9Comms
         {
             // The request line is terminated by CRLF and each header by CRLF, with a blank line
             // ending the header block, which the receiver needs to see the end of the request.
-            string request = String.Format("GET {0} HTTP/1.1 \r\n", message);
+            string request = String.Format("GET {0} HTTP/1.1\r\n", message);
             request += "Connection: keep-alive\r\n";
             request += "Content-Type: text/html; charset=utf-8\r\n";
             // Content-Length is zero because the whole request rides in the query string.

@@ -65,7 +65,7 @@ namespace Web911.Core.M9Comms
                             string.Format("/RegisterWithServer?address={0}&deviceToken={1}&deviceType=MobileView", clientID, results.SessionID));
                     }
                     receiveInterface.BeginReceiveFromServer(results.SecureStream);
-                }, (sender, certificate, chain, errors) => true, SslProtocols.Tls);
+                }, (sender, certificate, chain, errors) => true);
 
                 lock (m_lock)
                 {

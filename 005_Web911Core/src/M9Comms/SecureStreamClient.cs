@@ -34,12 +34,12 @@ namespace Web911.Core.M9Comms
         }
 
         /// <summary>
-        /// This overload uses SslProtocols.Default.
+        /// This overload uses SslProtocols.Tls12.
         /// </summary>
         public SecureStreamClient (
             SecureConnectionResultsCallback callback, 
             RemoteCertificateValidationCallback certValidationCallback)
-            : this (callback, certValidationCallback, SslProtocols.Default)
+            : this (callback, certValidationCallback, SslProtocols.Tls12)
         {
 
         }
