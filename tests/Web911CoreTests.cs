@@ -143,6 +143,18 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void DataClientStartsAgainUnderTheSameSession()
+        {
+            HostedDomain.Run(() =>
+            {
+                Repository repository = Connect("web8");
+                OpenComplete open = repository.StartDataClient("web8", "session-web8");
+                Assert.True(open.connected, open.message);
+                Assert.True(SpinWait.SpinUntil(() => repository.AlarmRepositories["web8"].Find("A100") != null, 20000));
+            });
+        }
+
+        [Fact]
         public void DefaultClientTakesTls12AndSendsAPlainRequestLine()
         {
             HostedDomain.Run(() =>

@@ -107,15 +107,14 @@ namespace Web911.Core.Data
 
                 try
                 {
-                    // An existing connection under a different session is closed first, so one
-                    // client ID holds at most one channel. A reconnect with the same session ID
-                    // keeps the old entry, and the Add below then throws.
+                    // An existing connection, under this or another session, is closed first, so
+                    // one client ID holds at most one channel and the Add below finds no entry.
                     if (ClientConnections.ContainsKey(clientID))
                     {    //  LOG OUT FIRST!!
                         
                         Logging.LogDebugMessage("CLIENT {0} - logging in again!", new object[] { clientID });
                         
-                        String oldSession = Repository.Instance.GetSessionID(clientID, sessionID);
+                        String oldSession = ClientConnections[clientID].sessionID;
                     
                         if (oldSession != null)
                         {
