@@ -27,7 +27,9 @@ namespace Web911.Core.Data
 
     /// <summary>
     /// Process-wide store of per-client alarm and report repositories and channel connections. The
-    /// dictionaries are plain Dictionary instances; only StartDataClient is serialized by a lock.
+    /// dictionaries are plain Dictionary instances; StartDataClient is serialized by a lock, and
+    /// the members here that read or change them hold dataLock, as channel callbacks come on
+    /// other threads.
     /// </summary>
     public class Repository : Singleton<Repository>
     {
@@ -36,6 +38,7 @@ namespace Web911.Core.Data
         public Dictionary<String, ClientConnection> ClientConnections { get; private set; }
         private bool _isInitialized = false;
         private object startDataClientLock = new object();
+        private object dataLock = new object();
 
         private Int32 m_loginTimeout;
 
@@ -76,15 +79,21 @@ namespace Web911.Core.Data
         /// </summary>
         public bool IsClientConnected(String clientID)
         {
-            return (AlarmRepositories.ContainsKey(clientID));
+            lock (dataLock)
+            {
+                return (AlarmRepositories.ContainsKey(clientID));
+            }
         }
 
         public void StopDataClient(String clientID, String sessionID)
         {
-            if (ClientConnections.ContainsKey(clientID))
+            lock (dataLock)
             {
-                ClientConnections[clientID].melvanorClient.EndSecureClientAsync(clientID, sessionID);
-                RemoveClientData(clientID);
+                if (ClientConnections.ContainsKey(clientID))
+                {
+                    ClientConnections[clientID].melvanorClient.EndSecureClientAsync(clientID, sessionID);
+                    RemoveClientData(clientID);
+                }
             }
         }
 
@@ -109,16 +118,19 @@ namespace Web911.Core.Data
                 {
                     // An existing connection, under this or another session, is closed first, so
                     // one client ID holds at most one channel and the Add below finds no entry.
-                    if (ClientConnections.ContainsKey(clientID))
-                    {    //  LOG OUT FIRST!!
+                    lock (dataLock)
+                    {
+                        if (ClientConnections.ContainsKey(clientID))
+                        {    //  LOG OUT FIRST!!
                         
-                        Logging.LogDebugMessage("CLIENT {0} - logging in again!", new object[] { clientID });
+                            Logging.LogDebugMessage("CLIENT {0} - logging in again!", new object[] { clientID });
                         
-                        String oldSession = ClientConnections[clientID].sessionID;
+                            String oldSession = ClientConnections[clientID].sessionID;
                     
-                        if (oldSession != null)
-                        {
-                            StopDataClient(clientID, oldSession);
+                            if (oldSession != null)
+                            {
+                                StopDataClient(clientID, oldSession);
+                            }
                         }
                     }
                     
@@ -149,7 +161,10 @@ namespace Web911.Core.Data
                     Logging.LogWarnMessage("CLIENT {0} - Connected to Mobile-911 Server.", new object[] { clientID });
                     // Throws ArgumentException if the client ID is still present, since Add does
                     // not replace entries.
-                    ClientConnections.Add(clientID, new ClientConnection { melvanorClient = newClient, sessionID = sessionID, refreshRequestSent = false });
+                    lock (dataLock)
+                    {
+                        ClientConnections.Add(clientID, new ClientConnection { melvanorClient = newClient, sessionID = sessionID, refreshRequestSent = false });
+                    }
                     // Request all alarms
                     newClient.RequestAllAlarms(clientID);
                 }
@@ -177,13 +192,16 @@ namespace Web911.Core.Data
         /// </summary>
         private void RemoveClientData(String clientID)
         {
-            if (ClientConnections.ContainsKey(clientID))
+            lock (dataLock)
             {
-                ClientConnections[clientID].melvanorClient = null;
-                ClientConnections.Remove(clientID);
-                Singleton<Web911.Core.M9Comms.M911ServerInterface>.Instance.RemoveClientData(clientID);
+                if (ClientConnections.ContainsKey(clientID))
+                {
+                    ClientConnections[clientID].melvanorClient = null;
+                    ClientConnections.Remove(clientID);
+                    Singleton<Web911.Core.M9Comms.M911ServerInterface>.Instance.RemoveClientData(clientID);
+                }
+                DeleteClientRepositories(clientID);
             }
-            DeleteClientRepositories(clientID);
         }
 
 
@@ -193,11 +211,14 @@ namespace Web911.Core.Data
         /// </summary>
         public void ClientChannelStatus(String clientID, Boolean connected)
         {
-            if (!connected)
+            lock (dataLock)
             {
-                if (ClientConnections.ContainsKey(clientID))
+                if (!connected)
                 {
-                    ClientConnections.Remove(clientID);
+                    if (ClientConnections.ContainsKey(clientID))
+                    {
+                        ClientConnections.Remove(clientID);
+                    }
                 }
             }
   
@@ -212,30 +233,36 @@ namespace Web911.Core.Data
         /// </summary>
         public void CreateClientRepositories(String clientID)
         {
-            if (!AlarmRepositories.ContainsKey(clientID))
+            lock (dataLock)
             {
-                AlarmRepositories.Add(clientID, new AlarmRepository());
-                ReportRepositories.Add(clientID, new ReportRepository());
+                if (!AlarmRepositories.ContainsKey(clientID))
+                {
+                    AlarmRepositories.Add(clientID, new AlarmRepository());
+                    ReportRepositories.Add(clientID, new ReportRepository());
+                }
             }
         }
 
         public void DeleteClientRepositories(String clientID)
         {
-            if (AlarmRepositories.ContainsKey(clientID))
+            lock (dataLock)
             {
-                AlarmRepositories[clientID].Alarms.Clear();
-                AlarmRepositories.Remove(clientID);
-            }
-
-            if (ReportRepositories.ContainsKey(clientID))
-            {
-                ReportRepositories[clientID].Reports.Clear();
-                if (ReportRepositories[clientID].ReportConfigItems != null)
+                if (AlarmRepositories.ContainsKey(clientID))
                 {
-                    ReportRepositories[clientID].ReportConfigItems.Clear();
+                    AlarmRepositories[clientID].Alarms.Clear();
+                    AlarmRepositories.Remove(clientID);
                 }
 
-                ReportRepositories.Remove(clientID);
+                if (ReportRepositories.ContainsKey(clientID))
+                {
+                    ReportRepositories[clientID].Reports.Clear();
+                    if (ReportRepositories[clientID].ReportConfigItems != null)
+                    {
+                        ReportRepositories[clientID].ReportConfigItems.Clear();
+                    }
+
+                    ReportRepositories.Remove(clientID);
+                }
             }
 
         }
@@ -247,12 +274,15 @@ namespace Web911.Core.Data
         /// </summary>
         public AlarmModel ParseMelvanorAlarm(string message, String clientID)
         {
-            if (AlarmRepositories.ContainsKey(clientID))
-            { 
-                AlarmRepository r = AlarmRepositories[clientID];
-                if (r != null)
-                {
-                    return r.ParseMelvanorAlarm(message);
+            lock (dataLock)
+            {
+                if (AlarmRepositories.ContainsKey(clientID))
+                { 
+                    AlarmRepository r = AlarmRepositories[clientID];
+                    if (r != null)
+                    {
+                        return r.ParseMelvanorAlarm(message);
+                    }
                 }
             }
             return null;
@@ -260,12 +290,15 @@ namespace Web911.Core.Data
 
         public Report ParseMelvanorReport(string message, String clientID)
         {
-              if (ReportRepositories.ContainsKey(clientID))
-              {
-                ReportRepository r = ReportRepositories[clientID];
-                if (r != null)
-                {
-                    return r.ParseMelvanorReport(message);
+            lock (dataLock)
+            {
+                  if (ReportRepositories.ContainsKey(clientID))
+                  {
+                    ReportRepository r = ReportRepositories[clientID];
+                    if (r != null)
+                    {
+                        return r.ParseMelvanorReport(message);
+                    }
                 }
             }
             return null;
@@ -279,11 +312,14 @@ namespace Web911.Core.Data
         public String GetSessionID(String clientID, String sessionID)
         {
         
-            if (ClientConnections.ContainsKey(clientID))
+            lock (dataLock)
             {
-                if (ClientConnections[clientID].sessionID != sessionID)
+                if (ClientConnections.ContainsKey(clientID))
                 {
-                    return ClientConnections[clientID].sessionID;
+                    if (ClientConnections[clientID].sessionID != sessionID)
+                    {
+                        return ClientConnections[clientID].sessionID;
+                    }
                 }
             }
             return null;
