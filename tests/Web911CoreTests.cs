@@ -81,11 +81,11 @@ namespace Melvanor.Tests
                 Wait("web2", EventServer.ALARM_EVENT, 1, CancellationToken.None);
                 Task<RespComplete> waiting = Task.Run(() => Wait("web2", EventServer.ALARM_EVENT, 20, CancellationToken.None));
                 Thread.Sleep(1000);
-                ServerUnderTest.Bridge.StandardInput.WriteLine("add A600 Compressor trip");
+                ServerUnderTest.Bridge.StandardInput.WriteLine("add A600 Kompressor Übertemperatur");
 
                 RespComplete result = waiting.Result;
                 Assert.Equal("alarm", result.respType);
-                Assert.Equal("Compressor trip", ((System.Collections.Generic.List<AlarmModel>)result.resp).Single(a => a.Id == "A600").Description);
+                Assert.Equal("Kompressor Übertemperatur", ((System.Collections.Generic.List<AlarmModel>)result.resp).Single(a => a.Id == "A600").Description);
             });
         }
 

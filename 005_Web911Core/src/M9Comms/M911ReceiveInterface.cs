@@ -148,14 +148,11 @@ namespace Web911.Core.M9Comms
             {
                 // Get the data and do something with it.
                 Decoder d = UTF8Encoding.UTF8.GetDecoder();
-                // This decoded char array is never used; the text that is kept comes from the
-                // ASCII conversion below.
+                // The bytes are decoded as UTF-8, the server's encoding, and the text is kept.
                 char[] chars = new char[d.GetCharCount(asynResult.buffer, 0, bytes)];
                 d.GetChars(asynResult.buffer, 0, bytes, chars, 0);
 
-                // Bytes are appended as ASCII, so any non-ASCII byte in a payload becomes '?' in
-                // the builder.
-                asynResult.sb.Append(Encoding.ASCII.GetString(asynResult.buffer, 0, bytes));
+                asynResult.sb.Append(chars);
 
                 // A message ends at the first blank line ("\r\n\r\n"); until it appears, reads
                 // keep accumulating. The bytes != 0 check is always true inside this branch.
