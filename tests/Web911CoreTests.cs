@@ -143,6 +143,40 @@ namespace Melvanor.Tests
         }
 
         [Fact]
+        public void DataClientThatTimesOutClosesItsConnection()
+        {
+            HostedDomain.Run(() =>
+            {
+                ServerUnderTest.Start();
+                Repository repository = Singleton<Repository>.Instance;
+                if (repository.ClientConnections == null)
+                {
+                    repository.Initialize(ServerUnderTest.Folder);
+                }
+                ServerUnderTest.Listener.StopMobileClientService();
+                var silent = new TcpListener(IPAddress.Loopback, ServerUnderTest.Port);
+                silent.Start();
+                try
+                {
+                    Task<Socket> accepted = silent.AcceptSocketAsync();
+                    Assert.False(repository.StartDataClient("web9", "session-web9").connected);
+                    Socket socket = accepted.Result;
+                    // The client's hello, then the end of the stream; an open channel times out.
+                    socket.ReceiveTimeout = 5000;
+                    var buffer = new byte[4096];
+                    while (socket.Receive(buffer) > 0)
+                    {
+                    }
+                }
+                finally
+                {
+                    silent.Stop();
+                    Assert.True(ServerUnderTest.Listener.StartMobileClientService());
+                }
+            });
+        }
+
+        [Fact]
         public void DataClientStartsAgainUnderTheSameSession()
         {
             HostedDomain.Run(() =>

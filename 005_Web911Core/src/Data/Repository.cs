@@ -171,9 +171,12 @@ namespace Web911.Core.Data
                 else
                 {
                     // On failure or timeout every trace of the client is removed, including
-                    // repositories created above.
+                    // repositories created above and the new channel, which is ended so that it
+                    // cannot still open later.
                     Logging.LogErrorMessage("CLIENT {0} - Failed to connect to Mobile-911 Server: {1}", new object[] { clientID, _message});
                     // Something failed, remove all traces of prior attempt.
+                    newClient.EndSecureClientAsync(clientID, sessionID);
+                    Singleton<Web911.Core.M9Comms.M911ServerInterface>.Instance.RemoveClientData(clientID);
                     RemoveClientData(clientID);
                 }
                 return new OpenComplete { connected = _connected, clientID = _clientID, message = _message };

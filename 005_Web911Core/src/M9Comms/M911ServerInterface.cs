@@ -54,6 +54,15 @@ namespace Web911.Core.M9Comms
                     if (results.AsyncException != null)
                     {
                         Logging.LogErrorMessage("CLIENT {0} - Unable to open channel: {1}", clientID, results.AsyncException.Message);
+                        lock (m_lock)
+                        {
+                            // A channel already ended by RemoveClientData (its open timed out)
+                            // reports nothing more.
+                            if (!m_channels.ContainsValue(channel))
+                            {
+                                return;
+                            }
+                        }
                         RemoveClientData(clientID);
                         channelOpenError(M911ReceiveInterface.CHANNEL_OPEN_FAILURE, results.AsyncException.Message, clientID);
                         return;
@@ -122,14 +131,20 @@ namespace Web911.Core.M9Comms
         }
 
         /// <summary>
-        /// Forgets the client's channel; the stream itself closes when the server answers the
-        /// unregistration or drops the connection.
+        /// Forgets the client's channel and closes its connection, so a channel still opening
+        /// cannot open later.
         /// </summary>
         public void RemoveClientData(string clientID)
         {
             lock (m_lock)
             {
+                ClientChannel channel;
+                m_channels.TryGetValue(clientID, out channel);
                 m_channels.Remove(clientID);
+                if (channel != null)
+                {
+                    channel.connection.Dispose();
+                }
             }
         }
     }
