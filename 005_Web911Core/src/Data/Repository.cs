@@ -154,6 +154,7 @@ namespace Web911.Core.Data
                 catch (Exception e)
                 {
                     Logging.LogErrorMessage("CLIENT {0} - Exception starting data client: {1}", new object[] { clientID, e.Message });
+                    _message = e.Message;
                 }
                 
                 if (_connected)

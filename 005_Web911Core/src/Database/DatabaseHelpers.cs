@@ -78,6 +78,7 @@ namespace Web911.Core.Database
                 {
                     rdr.Close();
                 }
+                dbCmd.Dispose();
                 dbConn.Close();
             }
 
@@ -158,6 +159,7 @@ namespace Web911.Core.Database
             message += "Exception: " + e.ToString();
 
             Log.WriteEntry(message);
+            Log.Dispose();
         }
     }
 }
