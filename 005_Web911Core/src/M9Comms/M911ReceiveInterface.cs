@@ -380,7 +380,7 @@ namespace Web911.Core.M9Comms
 
 
         /// <summary>
-        /// Fire-and-forget write; failures are only logged and the caller never learns the response
+        /// Writes the response; failures are only logged and the caller never learns the response
         /// was not sent.
         /// </summary>
         private void sendResponseToServer(String respMessage)
@@ -395,9 +395,13 @@ namespace Web911.Core.M9Comms
 
                 Byte[] responseBytes = System.Text.Encoding.UTF8.GetBytes(respMessage);
 
-                // Send the Response back
+                // Send the Response back; written under the stream's lock, as M911SendInterface
+                // writes requests, because an SslStream takes one write at a time.
 
-                m_secureStream.BeginWrite(responseBytes, 0, responseBytes.Length, new AsyncCallback(processAsyncSend), state);
+                lock (m_secureStream)
+                {
+                    m_secureStream.Write(responseBytes, 0, responseBytes.Length);
+                }
                 Logging.LogDebugMessage(String.Format("HTTP RESPONSE: Sent {0} bytes to Mobile-911 ", responseBytes.Length));
             }
             catch (ArgumentNullException e)
@@ -424,8 +428,8 @@ namespace Web911.Core.M9Comms
 
 
         /// <summary>
-        /// Completes the write started in sendResponseToServer; static because it uses only the
-        /// stream carried in the state object.
+        /// Completes an asynchronous write of a response; static because it uses only the stream
+        /// carried in the state object.
         /// </summary>
         public static void processAsyncSend(IAsyncResult result)
         {
