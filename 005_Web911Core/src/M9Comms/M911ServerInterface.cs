@@ -131,8 +131,9 @@ namespace Web911.Core.M9Comms
         }
 
         /// <summary>
-        /// Forgets the client's channel and closes its connection, so a channel still opening
-        /// cannot open later.
+        /// Forgets the client's channel. One that has not registered (still opening, or its open
+        /// timed out) is closed, so it cannot open later; a registered stream closes when the
+        /// server answers the unregistration or drops the connection.
         /// </summary>
         public void RemoveClientData(string clientID)
         {
@@ -141,7 +142,7 @@ namespace Web911.Core.M9Comms
                 ClientChannel channel;
                 m_channels.TryGetValue(clientID, out channel);
                 m_channels.Remove(clientID);
-                if (channel != null)
+                if (channel != null && !channel.registered)
                 {
                     channel.connection.Dispose();
                 }
