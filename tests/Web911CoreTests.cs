@@ -26,7 +26,7 @@ namespace Melvanor.Tests
     [Collection("static settings")]
     public class Web911CoreTests
     {
-        private static Repository Connect(string clientID)
+        private static Repository Initialized()
         {
             ServerUnderTest.Start();
             Repository repository = Singleton<Repository>.Instance;
@@ -34,6 +34,12 @@ namespace Melvanor.Tests
             {
                 repository.Initialize(ServerUnderTest.Folder);
             }
+            return repository;
+        }
+
+        private static Repository Connect(string clientID)
+        {
+            Repository repository = Initialized();
             OpenComplete open = repository.StartDataClient(clientID, "session-" + clientID);
             Assert.True(open.connected, open.message);
             Assert.True(SpinWait.SpinUntil(() => repository.AlarmRepositories[clientID].Find("A102") != null, 20000));
@@ -147,12 +153,7 @@ namespace Melvanor.Tests
         {
             HostedDomain.Run(() =>
             {
-                ServerUnderTest.Start();
-                Repository repository = Singleton<Repository>.Instance;
-                if (repository.ClientConnections == null)
-                {
-                    repository.Initialize(ServerUnderTest.Folder);
-                }
+                Repository repository = Initialized();
                 ServerUnderTest.Listener.StopMobileClientService();
                 var silent = new TcpListener(IPAddress.Loopback, ServerUnderTest.Port);
                 silent.Start();
@@ -216,12 +217,7 @@ namespace Melvanor.Tests
         {
             HostedDomain.Run(() =>
             {
-                ServerUnderTest.Start();
-                Repository repository = Singleton<Repository>.Instance;
-                if (repository.ClientConnections == null)
-                {
-                    repository.Initialize(ServerUnderTest.Folder);
-                }
+                Repository repository = Initialized();
                 ServerUnderTest.Listener.StopMobileClientService();
                 try
                 {
