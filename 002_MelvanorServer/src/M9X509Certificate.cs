@@ -122,7 +122,7 @@ namespace Melvanor.Server
         // Display certificate "stream" information:
         private static void DisplaySecurityLevel(SslStream stream)
         {
-            string str = string.Format("\nCertificate Security Level:\n");
+            string str = "\nCertificate Security Level:\n";
             str += string.Format("Cipher: {0} strength {1}\n", stream.CipherAlgorithm, stream.CipherStrength);
             try
             {
@@ -131,7 +131,7 @@ namespace Melvanor.Server
             catch (ArgumentOutOfRangeException)
             {
                 // Mono names no hash type for some cipher suites.
-                str += string.Format("Hash: not reported\n");
+                str += "Hash: not reported\n";
             }
             str += string.Format("Key exchange: {0} strength {1}\n", stream.KeyExchangeAlgorithm, stream.KeyExchangeStrength);
             str += string.Format("Protocol: {0}\n", stream.SslProtocol);
@@ -141,7 +141,7 @@ namespace Melvanor.Server
 
         private static void DisplaySecurityServices(SslStream stream)
         {
-            string str = string.Format("\nCertificate Security Services:\n");
+            string str = "\nCertificate Security Services:\n";
             str += string.Format("Is authenticated: {0} as server? {1}\n", stream.IsAuthenticated, stream.IsServer);
             str += string.Format("IsSigned: {0}\n", stream.IsSigned);
             str += string.Format("Is Encrypted: {0}\n", stream.IsEncrypted);
@@ -151,7 +151,7 @@ namespace Melvanor.Server
 
         private static void DisplayStreamProperties(SslStream stream)
         {
-            string str = string.Format("\nCertificate Stream Properties:\n");
+            string str = "\nCertificate Stream Properties:\n";
             str += string.Format("Can read: {0}, write {1}\n", stream.CanRead, stream.CanWrite);
             str += string.Format("Can timeout: {0}\n", stream.CanTimeout);
 
@@ -160,7 +160,7 @@ namespace Melvanor.Server
 
         private static void DisplayCertificateInformation(SslStream stream)
         {
-            string str = string.Format("\nCertificate Information:\n");
+            string str = "\nCertificate Information:\n";
             try
             {
                 str += string.Format("Certificate revocation list checked: {0}\n", stream.CheckCertRevocationStatus);
@@ -168,7 +168,7 @@ namespace Melvanor.Server
             catch (NotImplementedException)
             {
                 // Mono's SslStream does not report it.
-                str += string.Format("Certificate revocation list checked: not reported\n");
+                str += "Certificate revocation list checked: not reported\n";
             }
 
             X509Certificate localCertificate = stream.LocalCertificate;
@@ -181,7 +181,7 @@ namespace Melvanor.Server
             }
             else
             {
-                str += string.Format("Local certificate is null.\n");
+                str += "Local certificate is null.\n";
             }
 
             // Display the properties of the client's certificate.
@@ -195,7 +195,7 @@ namespace Melvanor.Server
             }
             else
             {
-                str += string.Format("Remote certificate is null.\n");
+                str += "Remote certificate is null.\n";
             }
 
             M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}\n", str);

@@ -25,7 +25,7 @@ namespace Melvanor.Common
                 // exception is thrown, so callers cannot detect the rejection.
                 if (string.IsNullOrEmpty(value))
                 {
-                    MessageBox.Show(string.Format("Host must not be empty."));
+                    MessageBox.Show("Host must not be empty.");
                     return;
                 }
                 this._host = value;
@@ -44,7 +44,7 @@ namespace Melvanor.Common
                 // the backing field starts at zero until a valid port is set.
                 if (value < 1 || value > 65535)
                 {
-                    MessageBox.Show(string.Format("Invalid port range. Port number must be in the range 1 - 65535."));
+                    MessageBox.Show("Invalid port range. Port number must be in the range 1 - 65535.");
                     return;
                 }
                 this._port = value;

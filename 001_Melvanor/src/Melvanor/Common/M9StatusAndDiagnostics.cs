@@ -129,7 +129,7 @@ namespace Melvanor.Common
                         // range throws here.
                         try
                         {
-                        log.MaximumKilobytes = Convert.ToInt64(M9ServerConfiguration.LogFileSize);
+                        log.MaximumKilobytes = M9ServerConfiguration.LogFileSize;
                         // The policy name is matched without regard to case, so
                         // "overwriteasneeded" is accepted. A name that is not an OverflowAction
                         // member throws ArgumentException.

@@ -50,7 +50,7 @@ namespace Melvanor.Server.Settings.Manager
             //
             if (!IsUserAdministrator())
             {
-                MessageBox.Show(String.Format("The Mobile-911 Server Settings Manager requires administrator rights to run."));
+                MessageBox.Show("The Mobile-911 Server Settings Manager requires administrator rights to run.");
                 System.Environment.Exit(0);
             }
 
@@ -149,9 +149,9 @@ namespace Melvanor.Server.Settings.Manager
             // Write Bridge Address List to configuration file (win911Bridge)
             //
             if (M9ServerConfiguration.WriteObjectToXMLFile("win911Bridge", M9ServerConfiguration.BridgeConfiguration))
-                MessageBox.Show(String.Format("The Mobile-911 bridge information has been saved."));
+                MessageBox.Show("The Mobile-911 bridge information has been saved.");
             else
-                MessageBox.Show(String.Format("Problem saving the Mobile-911 bridge information."));
+                MessageBox.Show("Problem saving the Mobile-911 bridge information.");
         }
 
         /// <summary>
@@ -333,12 +333,12 @@ namespace Melvanor.Server.Settings.Manager
             if (success)
             {
                 M911LogInformation(M911OutputTarget.ALL, M911EventCategory.EventCategory_Setting, "The Mobile-911 server has been restarted.");
-                MessageBox.Show(String.Format("The Mobile-911 server has been restarted."));
+                MessageBox.Show("The Mobile-911 server has been restarted.");
             }
             else
             {
                 M911LogWarning(M911OutputTarget.ALL, M911EventCategory.EventCategory_Setting, "Unable to restart the Mobile-911 server.");
-                MessageBox.Show(String.Format("Warning: Unable to restart the Mobile-911 server."));
+                MessageBox.Show("Warning: Unable to restart the Mobile-911 server.");
             }
         }
 

@@ -12,8 +12,8 @@ namespace Melvanor.Common.SQLite
 {
     public class M9SQLiteInterface
     {
-        private const M911OutputTarget SqliteLogTarget = (M911OutputTarget)5;
-        private const short SqliteErrorEventId = 1003;
+        private const M911OutputTarget SqliteLogTarget = M911OutputTarget.ConsoleAndLogFile;
+        private const M911EventCategory SqliteLogCategory = M911EventCategory.MANAGEMENT;
 
         private M911StatusAndDiagnostics M911LogError;
         private M911StatusAndDiagnostics M911LogWarning;
@@ -50,7 +50,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT user name exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT user name exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -90,7 +90,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT MelvanorCode exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT MelvanorCode exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
                 return true;
             }
             finally
@@ -128,7 +128,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT report config info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT report config info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -159,7 +159,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite UPDATE report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite UPDATE report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -191,7 +191,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite INSERT report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite INSERT report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -222,7 +222,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE report config exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -259,7 +259,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT report config exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT report config exists exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -296,7 +296,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT report config info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT report config info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -336,7 +336,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(M911OutputTarget.ALL, (M911EventCategory)SqliteErrorEventId, "Problem initializing Database: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(M911OutputTarget.ALL, SqliteLogCategory, "Problem initializing Database: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             return false;
         }
@@ -380,7 +380,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT device info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT device info exception (list): Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -419,7 +419,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
                 deviceInfo = null;
             }
             finally
@@ -455,7 +455,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite INSERT OR REPLACE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite INSERT OR REPLACE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -488,7 +488,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite UPDATE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite UPDATE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -514,7 +514,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -529,7 +529,7 @@ namespace Melvanor.Common.SQLite
             conn.Open();
             try
             {
-                string txtSQLQuery = string.Format("DELETE FROM M9DeviceInfo");
+                string txtSQLQuery = "DELETE FROM M9DeviceInfo";
                 using (SQLiteCommand cmd = new SQLiteCommand(txtSQLQuery, conn))
                 {
                     cmd.CommandText = txtSQLQuery;
@@ -539,7 +539,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE ALL device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE ALL device info exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -574,7 +574,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT Last event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT Last event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -610,7 +610,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -643,7 +643,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite INSERT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite INSERT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -669,7 +669,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -701,7 +701,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE old event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE old event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -732,7 +732,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE excess event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE excess event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -747,7 +747,7 @@ namespace Melvanor.Common.SQLite
             conn.Open();
             try
             {
-                string txtSQLQuery = string.Format("DELETE FROM M9EventData");
+                string txtSQLQuery = "DELETE FROM M9EventData";
                 using (SQLiteCommand cmd = new SQLiteCommand(txtSQLQuery, conn))
                 {
                     cmd.CommandText = txtSQLQuery;
@@ -757,7 +757,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite DELETE ALL event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite DELETE ALL event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -779,7 +779,7 @@ namespace Melvanor.Common.SQLite
             string address;
             // The SQLite connection is opened and closed on every call, and no state is kept
             // between calls.
-            string sql = string.Format("SELECT * FROM M9EventData ORDER BY address");
+            string sql = "SELECT * FROM M9EventData ORDER BY address";
 
             try
             {
@@ -802,7 +802,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -824,7 +824,7 @@ namespace Melvanor.Common.SQLite
             Dictionary<string, int> eventSummary = new Dictionary<string, int>();
             int count;
             string address;
-            string sql = string.Format("SELECT address, count(*) AS storedevents FROM m9eventdata GROUP BY address ORDER BY address");
+            string sql = "SELECT address, count(*) AS storedevents FROM m9eventdata GROUP BY address ORDER BY address";
 
             try
             {
@@ -844,7 +844,7 @@ namespace Melvanor.Common.SQLite
             }
             catch (Exception ex)
             {
-                M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite SELECT stored event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite SELECT stored event data exception: Source {0}, Message {1}", ex.Source, ex.Message);
             }
             finally
             {
@@ -896,7 +896,7 @@ namespace Melvanor.Common.SQLite
                 }
                 catch (Exception ex)
                 {
-                    M911LogError(SqliteLogTarget, (M911EventCategory)SqliteErrorEventId, "SQLite CREATE TABLE exception: Source {0}, Message {1}", ex.Source, ex.Message);
+                    M911LogError(SqliteLogTarget, SqliteLogCategory, "SQLite CREATE TABLE exception: Source {0}, Message {1}", ex.Source, ex.Message);
                 }
             }
           

@@ -43,7 +43,7 @@ namespace TELTATRA.BusinessCore.Helpers {
                 // is gone from the list drops out here.
                 _cache.Clear();
 
-                M911LogInformation(M911OutputTarget.ALL, (M911EventCategory)(M911EventCategory.Administrative + 1), "DiscovererBase is "+(UseDiscovery? "USING DISCOVERY":"NOT USING DISCOVERY"));
+                M911LogInformation(M911OutputTarget.ALL, M911EventCategory.GENERAL, "DiscovererBase is "+(UseDiscovery? "USING DISCOVERY":"NOT USING DISCOVERY"));
 
                 var endpoints = (UseDiscovery) ?
                     DiscoveryHelper.DiscoverEndpoints(ServiceInterfaceType):
@@ -210,7 +210,7 @@ namespace TELTATRA.BusinessCore.Helpers {
 
                 #region get the next index
                 _roundRobinIndex[category]++;
-                newIndex = _roundRobinIndex[category] = _roundRobinIndex[category];
+                newIndex = _roundRobinIndex[category];
                 // Wraps to 0 once the index passes the end, which also covers the list shrinking
                 // after a refresh. Example: with 3 endpoints the calls return 0, 1, 2, 0.
                 if (endpoints.Count <= newIndex) { newIndex = _roundRobinIndex[category] = 0; }

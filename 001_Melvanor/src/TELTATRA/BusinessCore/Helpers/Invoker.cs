@@ -259,7 +259,7 @@ namespace TELTATRA.BusinessCore.Helpers
         public static List<Tuple<string, bool>> TryInvokeEverySystem(Delegate method, DiscovererBase discoverer, string type, out List<object> results, params object[] args)
         {
             results = new List<object>();
-            var out_SuccessList = new List<Tuple<string, bool>>();
+            var successList = new List<Tuple<string, bool>>();
             try
             {
                 var systemList = discoverer.GetAllSystems();
@@ -279,7 +279,7 @@ namespace TELTATRA.BusinessCore.Helpers
                         }
                     }
                     M911LogInformation.Invoke(M911OutputTarget.ALL, M911EventCategory.INTEROPERABILITY, "TryInvokeEverySystem: DoInvokePreferred({0}) returned {1}", system, systemNameAndInvokeSuccess.Item2.ToString());
-                    out_SuccessList.Add(systemNameAndInvokeSuccess);
+                    successList.Add(systemNameAndInvokeSuccess);
                     results.Add(result);
                 }
             }
@@ -287,7 +287,7 @@ namespace TELTATRA.BusinessCore.Helpers
             {
                 M911LogError.Invoke(M911OutputTarget.ALL, M911EventCategory.INTEROPERABILITY, "TryInvokeEverySystem: Unable to contact all WCF Services for {0}. Calls aborted. {1}", method.Method.Name, e.Message);
             }
-            return out_SuccessList;
+            return successList;
         }
 
         /// <summary>
