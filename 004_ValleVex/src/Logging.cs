@@ -70,16 +70,16 @@ namespace ValleVex
                 {
                     switch (level)
                     {
-                        case 0:
+                        case (int)LogLevel.LOG_DEBUG:
                             m_log.DebugFormat(format, args);
                             break;
-                        case 1:
+                        case (int)LogLevel.LOG_INFO:
                             m_log.InfoFormat(format, args);
                             break;
-                        case 2:
+                        case (int)LogLevel.LOG_WARN:
                             m_log.WarnFormat(format, args);
                             break;
-                        case 3:
+                        case (int)LogLevel.LOG_ERROR:
                             m_log.ErrorFormat(format, args);
                             break;
                         // Levels outside 0 to 3 are dropped silently.

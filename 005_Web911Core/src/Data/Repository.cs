@@ -123,7 +123,7 @@ namespace Web911.Core.Data
                         if (ClientConnections.ContainsKey(clientID))
                         {    //  LOG OUT FIRST!!
                         
-                            Logging.LogDebugMessage("CLIENT {0} - logging in again!", new object[] { clientID });
+                            Logging.LogDebugMessage("CLIENT {0} - logging in again!", clientID);
                         
                             String oldSession = ClientConnections[clientID].sessionID;
                     
@@ -153,13 +153,13 @@ namespace Web911.Core.Data
                 }
                 catch (Exception e)
                 {
-                    Logging.LogErrorMessage("CLIENT {0} - Exception starting data client: {1}", new object[] { clientID, e.Message });
+                    Logging.LogErrorMessage("CLIENT {0} - Exception starting data client: {1}", clientID, e.Message);
                     _message = e.Message;
                 }
                 
                 if (_connected)
                 {
-                    Logging.LogWarnMessage("CLIENT {0} - Connected to Mobile-911 Server.", new object[] { clientID });
+                    Logging.LogWarnMessage("CLIENT {0} - Connected to Mobile-911 Server.", clientID);
                     // Throws ArgumentException if the client ID is still present, since Add does
                     // not replace entries.
                     lock (dataLock)
@@ -174,7 +174,7 @@ namespace Web911.Core.Data
                     // On failure or timeout every trace of the client is removed, including
                     // repositories created above and the new channel, which is ended so that it
                     // cannot still open later.
-                    Logging.LogErrorMessage("CLIENT {0} - Failed to connect to Mobile-911 Server: {1}", new object[] { clientID, _message});
+                    Logging.LogErrorMessage("CLIENT {0} - Failed to connect to Mobile-911 Server: {1}", clientID, _message);
                     // Something failed, remove all traces of prior attempt.
                     newClient.EndSecureClientAsync(clientID, sessionID);
                     Singleton<Web911.Core.M9Comms.M911ServerInterface>.Instance.RemoveClientData(clientID);
@@ -186,7 +186,7 @@ namespace Web911.Core.Data
 
         public void ClientChannelLost(String clientID)
         {
-            Logging.LogErrorMessage("CLIENT {0} - Secure channel to Mobile-911 has been lost.", new object[] { clientID } );
+            Logging.LogErrorMessage("CLIENT {0} - Secure channel to Mobile-911 has been lost.", clientID);
             RemoveClientData(clientID);
         }
 

@@ -91,19 +91,19 @@ namespace Web911.Core.M9Comms
                 state.sslStream.BeginRead(state.buffer, 0, 2048, this.ProcessAsyncReceive, state);
             }
             catch (ArgumentNullException e)
-            { Logging.LogErrorMessage("BeginRead ArgumentNullException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead ArgumentNullException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (ArgumentException e)
-            { Logging.LogErrorMessage("BeginRead ArgumentException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead ArgumentException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (SocketException e)
-            { Logging.LogErrorMessage("BeginRead SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", new object[] { e.SocketErrorCode, e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", e.SocketErrorCode, e.Source, e.Message); }
             catch (ObjectDisposedException e)
-            { Logging.LogErrorMessage("BeginRead ObjectDisposedException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead ObjectDisposedException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (IOException e)
-            { Logging.LogErrorMessage("BeginRead IOException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead IOException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (InvalidOperationException e)
-            { Logging.LogErrorMessage("BeginRead InvalidOperationException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead InvalidOperationException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (Exception e)
-            { Logging.LogErrorMessage("BeginRead Exception caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogErrorMessage("BeginRead Exception caught: Source {0}, Message {1}", e.Source, e.Message); }
 
         }
 
@@ -118,19 +118,19 @@ namespace Web911.Core.M9Comms
                 return s.EndRead(result);
             }
             catch (ArgumentNullException e)
-            { Logging.LogWarnMessage("EndRead ArgumentNullException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead ArgumentNullException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (ArgumentException e)
-            { Logging.LogWarnMessage("EndRead ArgumentException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead ArgumentException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (SocketException e)
-            { Logging.LogWarnMessage("EndRead SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", new object[] { e.SocketErrorCode, e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", e.SocketErrorCode, e.Source, e.Message); }
             catch (ObjectDisposedException e)
-            { Logging.LogWarnMessage("EndRead ObjectDisposedException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead ObjectDisposedException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (IOException e)
-            { Logging.LogWarnMessage("EndRead IOException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead IOException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (InvalidOperationException e)
-            { Logging.LogWarnMessage("EndRead InvalidOperationException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead InvalidOperationException caught: Source {0}, Message {1}", e.Source, e.Message); }
             catch (Exception e)
-            { Logging.LogWarnMessage("EndRead Exception caught: Source {0}, Message {1}", new object[] { e.Source, e.Message }); }
+            { Logging.LogWarnMessage("EndRead Exception caught: Source {0}, Message {1}", e.Source, e.Message); }
             // Reached only after an exception; makes a failed read indistinguishable from a clean
             // close.
             return 0;
@@ -142,7 +142,7 @@ namespace Web911.Core.M9Comms
             SslStream secureStream = asynResult.sslStream;
 
             int bytes = this.endRead(secureStream, result);
-            Logging.LogInfoMessage("M9MobileClientSocketService: Received {0} bytes from Secure Stream.", new object[] { bytes });
+            Logging.LogInfoMessage("M9MobileClientSocketService: Received {0} bytes from Secure Stream.", bytes);
 
             if (bytes > 0)
             {
@@ -441,31 +441,31 @@ namespace Web911.Core.M9Comms
             }
             catch (ArgumentNullException e)
             {
-                Logging.LogErrorMessage("EndWrite ArgumentNullException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite ArgumentNullException caught: Source {0}, Message {1}", e.Source, e.Message);
             }
             catch (ArgumentException e)
             {
-                Logging.LogErrorMessage("EndWrite ArgumentException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite ArgumentException caught: Source {0}, Message {1}", e.Source, e.Message);
             }
             catch (SocketException e)
             {
-                Logging.LogErrorMessage("EndWrite SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", new object[] { e.SocketErrorCode, e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite SocketException caught: SocketErrorCode {0}, Source {1}, Message {2}", e.SocketErrorCode, e.Source, e.Message);
             }
             catch (ObjectDisposedException e)
             {
-                Logging.LogErrorMessage("EndWrite ObjectDisposedException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite ObjectDisposedException caught: Source {0}, Message {1}", e.Source, e.Message);
             }
             catch (IOException e)
             {
-                Logging.LogErrorMessage("EndWrite IOException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite IOException caught: Source {0}, Message {1}", e.Source, e.Message);
             }
             catch (InvalidOperationException e)
             {
-                Logging.LogErrorMessage("EndWrite InvalidOperationException caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite InvalidOperationException caught: Source {0}, Message {1}", e.Source, e.Message);
             }
             catch (Exception e)
             {
-                Logging.LogErrorMessage("EndWrite Exception caught: Source {0}, Message {1}", new object[] { e.Source, e.Message });
+                Logging.LogErrorMessage("EndWrite Exception caught: Source {0}, Message {1}", e.Source, e.Message);
             }
         }
 
