@@ -128,7 +128,7 @@ namespace Melvanor.Server
                 Invoker.TryInvokeEverySystem(
                 requestHealth,
                 SasamatBridgeDiscoverer.Singleton,
-                "Melvanor",
+                M9BridgeCommunications.BRIDGE_TYPE,
                 Address);
 
             if(M911LogInformation != null)

@@ -71,8 +71,8 @@ namespace Melvanor.Server {
         private static bool initDB() {
             // The database directory is the install path joined with the configured relative
             // SQLite path, for example "C:\M911" and "db" give "C:\M911\db".
-            string db_file = System.IO.Path.Combine(M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
-            m_m9SQLiteInterface = new M9SQLiteInterface(db_file, M9ServerConfiguration.SQliteFilename);
+            string dbPath = System.IO.Path.Combine(M9ServerConfiguration.ServerInstallPath, M9ServerConfiguration.SQlitePath);
+            m_m9SQLiteInterface = new M9SQLiteInterface(dbPath, M9ServerConfiguration.SQliteFilename);
             if (m_m9SQLiteInterface.initSQL(m_m9StatusAndDiagnostics)) {
 				// Client event management is set up only when the database opened, because it is
 				// handed this same database interface.
@@ -303,8 +303,8 @@ namespace Melvanor.Server {
     			Console.WriteLine("  For WIN-911 connections:");
 				// Only the first base address of the WCF host is shown; the host must have at
 				// least one base address or this indexing throws.
-				Console.WriteLine("    Mobile-911 server host address: {0}", SasamatService.WFCHost.BaseAddresses[0].Host);
-				Console.WriteLine("    Mobile-911 server port: {0}", SasamatService.WFCHost.BaseAddresses[0].Port);
+				Console.WriteLine("    Mobile-911 server host address: {0}", SasamatService.WCFHost.BaseAddresses[0].Host);
+				Console.WriteLine("    Mobile-911 server port: {0}", SasamatService.WCFHost.BaseAddresses[0].Port);
 				Console.WriteLine();
 				int count = M9ServerConfiguration.PushProxyServers.Count;
 				if (count > 0) {

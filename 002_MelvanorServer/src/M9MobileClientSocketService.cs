@@ -39,7 +39,7 @@ namespace Melvanor.Server
 
         public bool ClientRequestReceivedSet()
         {
-            return (ClientRequestReceived == null) ? false : true;
+            return ClientRequestReceived != null;
         }
 
         private TcpListener m_tcpServer = null;
@@ -310,7 +310,7 @@ namespace Melvanor.Server
             {
                 AsyncStateObject receiveStateObj = new AsyncStateObject();
                 receiveStateObj.sslStream = sslStream;
-                sslStream.BeginRead(receiveStateObj.buffer, 0, 2048, new AsyncCallback(ProcessAsyncReceive), receiveStateObj);
+                sslStream.BeginRead(receiveStateObj.buffer, 0, AsyncStateObject.BUFFER_SIZE, new AsyncCallback(ProcessAsyncReceive), receiveStateObj);
             }
             catch (ArgumentNullException e)
             {
@@ -354,7 +354,7 @@ namespace Melvanor.Server
         {
             try
             {
-                state.sslStream.BeginRead(state.buffer, 0, 2048, new AsyncCallback(ProcessAsyncReceive), state);
+                state.sslStream.BeginRead(state.buffer, 0, AsyncStateObject.BUFFER_SIZE, new AsyncCallback(ProcessAsyncReceive), state);
             }
             catch (ArgumentNullException e)
             {
@@ -660,7 +660,7 @@ namespace Melvanor.Server
 
         private string checkCommand(string req)
         {
-            string[] secondHeader = req.Split('?');
+            string[] pathAndQuery = req.Split('?');
 
             string[] requestNames = { "/requestpushinfo",
                                       "/requestalarm",
@@ -673,7 +673,7 @@ namespace Melvanor.Server
                                       "/pingrequest",
                                       "/registernotificationsound"};
 
-            int idx = Array.IndexOf(requestNames, secondHeader[0].ToLower());
+            int idx = Array.IndexOf(requestNames, pathAndQuery[0].ToLower());
 
             if (idx != -1)
             {

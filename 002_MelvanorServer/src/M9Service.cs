@@ -50,7 +50,7 @@ namespace Melvanor.Server
 
         public static void initServices()
         {
-            if (!inititializeServices())
+            if (!initializeServices())
             {
                 m_thisService.Stop();
             }
@@ -60,7 +60,7 @@ namespace Melvanor.Server
         /// Steps run in order and each one relies on the one before it. Logging comes first, then
         /// configuration, which later steps read through static properties.
         /// </summary>
-        public static bool inititializeServices()
+        public static bool initializeServices()
         {
             // create StatusAndDiagnostics and set up logging
             m_m9StatusAndDiagnostics = new M9StatusAndDiagnostics();

@@ -52,8 +52,7 @@ namespace Melvanor.Server
         {
             try
             {
-                X509Store store = null;
-                store = new X509Store(StoreName.My);
+                X509Store store = new X509Store(StoreName.My);
                 store.Open( OpenFlags.ReadWrite);
 
                 // Check to see if if the cert is already installed
@@ -226,9 +225,7 @@ namespace Melvanor.Server
                 return;
             }
 
-            string str = cert.ToString(true);
-
-            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}", str);
+            M911LogInformation(M911OutputTarget.Console, M911EventCategory.SecurityInstall, "{0}", cert.ToString(true));
         }
     }
 }

@@ -38,10 +38,10 @@ namespace Melvanor.Server
             public int addressLength = 0;                                           // Length of (simulated) device IP address
 
             // Constructor
-            public staticDeviceData(int tl, int al)
+            public staticDeviceData(int tokenLength, int addressLength)
             {
-                tokenLength = tl;
-                addressLength = al;
+                this.tokenLength = tokenLength;
+                this.addressLength = addressLength;
             }
         }
 

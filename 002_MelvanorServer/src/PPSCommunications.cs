@@ -505,7 +505,7 @@ namespace Melvanor.Server
 
                 // Round-robin advance with wraparound. With 3 servers the index goes 2 → 0.
                 m_pushProxyFailover.currentPushProxyIndex = (m_pushProxyFailover.currentPushProxyIndex != M9ServerConfiguration.PushProxyServers.Count - 1) ?
-                                                             ++(m_pushProxyFailover.currentPushProxyIndex) :
+                                                             m_pushProxyFailover.currentPushProxyIndex + 1 :
                                                              0;
 
                 // The timer is armed only when the new proxy is not the one the cycle started

@@ -39,7 +39,7 @@ namespace Melvanor.Server
             }
         }
 
-        public bool HandleErrorReponse(string address, string description)
+        public bool HandleErrorResponse(string address, string description)
         {
             if (description == "411 Request Rejected per license")
             {

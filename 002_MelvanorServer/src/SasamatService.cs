@@ -14,7 +14,7 @@ namespace Melvanor.Server
         private static M911StatusAndDiagnostics M911LogInformation;
         private static M911StatusAndDiagnostics M911LogError;
 
-        public static ServiceHost WFCHost { get; private set; }
+        public static ServiceHost WCFHost { get; private set; }
 
         public static bool StartSasamatService(M9StatusAndDiagnostics m9StatusAndDiagnostics)
         {
@@ -22,12 +22,12 @@ namespace Melvanor.Server
             M911LogError = new M911StatusAndDiagnostics(m9StatusAndDiagnostics.M9LogError);
             try
             {
-                WFCHost = new ServiceHost(typeof(SasamatServer3));
-                WFCHost.Open();
+                WCFHost = new ServiceHost(typeof(SasamatServer3));
+                WCFHost.Open();
                 // Mono's ServiceHost.Open leaves an ambient transaction on this thread, which every
                 // later SQLite connection would enlist in.
                 System.Transactions.Transaction.Current = null;
-                M911LogInformation(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.BridgeServices, "Bridge service listening at {0}", WFCHost.BaseAddresses[0]);
+                M911LogInformation(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.BridgeServices, "Bridge service listening at {0}", WCFHost.BaseAddresses[0]);
                 return true;
             }
             catch (Exception ex)
@@ -41,14 +41,14 @@ namespace Melvanor.Server
         {
             try
             {
-                if (WFCHost != null)
+                if (WCFHost != null)
                 {
-                    WFCHost.Close();
+                    WCFHost.Close();
                 }
             }
             catch (Exception ex)
             {
-                WFCHost.Abort();
+                WCFHost.Abort();
                 M911LogError(M911OutputTarget.ConsoleAndLogFile, M911EventCategory.BridgeServices, "Bridge service closed with an error: {0}", ex.Message);
             }
         }
@@ -90,7 +90,7 @@ namespace Melvanor.Server
 
         public void SendErrorResponseWithId(string address, string id, errorType type, string description, string system)
         {
-            if (!ReportRequestManager.Singleton.HandleErrorReponse(address, description))
+            if (!ReportRequestManager.Singleton.HandleErrorResponse(address, description))
             {
                 SasamatService.SendErrorMessage(address, id, type, description);
             }
