@@ -151,12 +151,12 @@ namespace Web911.Core
             // A fresh receive interface per open; handlers from the previous one stay attached to
             // it, not to this one.
             m_receiveInterface = new M911ReceiveInterface();
-            m_receiveInterface.ServerRequestReceived += new HandleMobileRequestDelegate(ServerRequestReceivedOnHC);
-            m_receiveInterface.ServerChannelOpenError += new HandleChannelOpenErrorDelegate(ServerChannelOpenError);
+            m_receiveInterface.ServerRequestReceived += ServerRequestReceivedOnHC;
+            m_receiveInterface.ServerChannelOpenError += ServerChannelOpenError;
 
             Logging.LogWarnMessage("(Start) Adding subscription channel for web client {0}/{1}", clientID, sessionID);
 
-            if (serverInterface.StartSecureClient(clientID, sessionID, true, new HandleChannelOpenErrorDelegate(ServerChannelOpenError), m_receiveInterface))
+            if (serverInterface.StartSecureClient(clientID, sessionID, true, ServerChannelOpenError, m_receiveInterface))
             {
                 return true;
             }
@@ -172,7 +172,7 @@ namespace Web911.Core
         /// </summary>
         public static void ServerChannelOpenError(string requestName, string message, string clientID)
         {
-            if (requestName == "channel_open_failure" && clientID != null)
+            if (requestName == M911ReceiveInterface.CHANNEL_OPEN_FAILURE && clientID != null)
             {
                 if (m_channelOpenCallback != null)
                 {
@@ -284,11 +284,11 @@ namespace Web911.Core
                 return ServerRequestStatus.OK;
             }
 
-            else if (requestName == "registerwithserver_successful" || requestName == "registerwthserver_unsuccessful")
+            else if (requestName == M911ReceiveInterface.REGISTRATION_SUCCESSFUL || requestName == M911ReceiveInterface.REGISTRATION_UNSUCCESSFUL)
             {
                 // Shared across all messages on this instance, so the latest registration result
                 // overwrites the previous one.
-                connectedToMelvanorServer = (requestName == "registerwithserver_successful");
+                connectedToMelvanorServer = (requestName == M911ReceiveInterface.REGISTRATION_SUCCESSFUL);
                 serverInterface.RegisterWithServerComplete(workStream, connectedToMelvanorServer);
 
                 if (clientID != null)
@@ -306,7 +306,7 @@ namespace Web911.Core
                 return connectedToMelvanorServer ? ServerRequestStatus.OK : ServerRequestStatus.SERVICE_UNAVAILABLE;
             }
 
-            else if (requestName == "unregisterwithserver_successful")
+            else if (requestName == M911ReceiveInterface.UNREGISTRATION_SUCCESSFUL)
             {
                 if (workStream != null)
                 {
@@ -318,7 +318,7 @@ namespace Web911.Core
                 return ServerRequestStatus.OK;
             }
 
-            else if (requestName == "channel_lost")
+            else if (requestName == M911ReceiveInterface.CHANNEL_LOST)
             {
                 // A lost channel is reported as fatal so the web layer can stop using this client.
                 if (clientID !=null && m_eventsCallback != null)

@@ -59,17 +59,17 @@ namespace Web911.Core.Database
                     configs.Add(new ReportConfigItem { ReportNumber = reportNum, ReportName = reportName });
                 }
             }
-            catch (SQLiteException odbcException)
+            catch (SQLiteException sqliteException)
             {
                 // With event logging on, the error is swallowed and a partial or empty list is
                 // returned instead of throwing.
                 if (WriteExceptionsToEventLog)
                 {
-                    WriteToEventLog(odbcException, "GetReportConfigList failed: " + odbcException.Message);
+                    WriteToEventLog(sqliteException, "GetReportConfigList failed: " + sqliteException.Message);
                 }
                 else
                 {
-                    throw odbcException;
+                    throw sqliteException;
                 }
             }
             finally
@@ -110,17 +110,17 @@ namespace Web911.Core.Database
                 }
 
             }
-            catch (SQLiteException odbcException)
+            catch (SQLiteException sqliteException)
             {
-                string errorMessage = String.Format("SQLite SELECT MelvanorCode exception: Source {0}, Message {1}", odbcException.Source, odbcException.Message);
+                string errorMessage = String.Format("SQLite SELECT MelvanorCode exception: Source {0}, Message {1}", sqliteException.Source, sqliteException.Message);
 
                 if (WriteExceptionsToEventLog)
                 {
-                    WriteToEventLog(odbcException, errorMessage);
+                    WriteToEventLog(sqliteException, errorMessage);
                 }
                 else
                 {
-                    throw odbcException;
+                    throw sqliteException;
                 }
             }
             finally

@@ -34,9 +34,9 @@ namespace Web911.Core.M9Comms
     /// </summary>
     public class M911ReceiveInterface
     {
-        public const String RESGISTRATION_SUCCESSFUL = "registerwithserver_successful";
-        public const String RESGISTRATION_UNSUCCESSFUL = "registerwthserver_unsuccessful";
-        public const String UNRESGISTRATION_SUCCESSFUL = "unregisterwithserver_successful";
+        public const String REGISTRATION_SUCCESSFUL = "registerwithserver_successful";
+        public const String REGISTRATION_UNSUCCESSFUL = "registerwthserver_unsuccessful";
+        public const String UNREGISTRATION_SUCCESSFUL = "unregisterwithserver_successful";
         public const String CHANNEL_LOST = "channel_lost";
         public const String CHANNEL_OPEN_FAILURE = "channel_open_failure";
 
@@ -86,9 +86,9 @@ namespace Web911.Core.M9Comms
         {
             try
             {
-                // Reads up to 2048 bytes, so the buffer in AsyncStateObject must be at least that
-                // large. Failures are only logged, so the receive loop stops silently.
-                state.sslStream.BeginRead(state.buffer, 0, 2048, this.ProcessAsyncReceive, state);
+                // Reads up to BUFFER_SIZE bytes, the size of the buffer in AsyncStateObject. Failures
+                // are only logged, so the receive loop stops silently.
+                state.sslStream.BeginRead(state.buffer, 0, AsyncStateObject.BUFFER_SIZE, this.ProcessAsyncReceive, state);
             }
             catch (ArgumentNullException e)
             { Logging.LogErrorMessage("BeginRead ArgumentNullException caught: Source {0}, Message {1}", e.Source, e.Message); }
@@ -138,8 +138,8 @@ namespace Web911.Core.M9Comms
 
         public void ProcessAsyncReceive(IAsyncResult result)
         {
-            AsyncStateObject asynResult = (AsyncStateObject)result.AsyncState;
-            SslStream secureStream = asynResult.sslStream;
+            AsyncStateObject state = (AsyncStateObject)result.AsyncState;
+            SslStream secureStream = state.sslStream;
 
             int bytes = this.endRead(secureStream, result);
             Logging.LogInfoMessage("M9MobileClientSocketService: Received {0} bytes from Secure Stream.", bytes);
@@ -149,19 +149,19 @@ namespace Web911.Core.M9Comms
                 // Get the data and do something with it.
                 Decoder d = UTF8Encoding.UTF8.GetDecoder();
                 // The bytes are decoded as UTF-8, the server's encoding, and the text is kept.
-                char[] chars = new char[d.GetCharCount(asynResult.buffer, 0, bytes)];
-                d.GetChars(asynResult.buffer, 0, bytes, chars, 0);
+                char[] chars = new char[d.GetCharCount(state.buffer, 0, bytes)];
+                d.GetChars(state.buffer, 0, bytes, chars, 0);
 
-                asynResult.sb.Append(chars);
+                state.sb.Append(chars);
 
                 // A message ends at the first blank line ("\r\n\r\n"); until it appears, reads
                 // keep accumulating. The bytes != 0 check is always true inside this branch.
-                if ((asynResult.sb.ToString().IndexOf("\r\n\r\n") == -1) && (bytes != 0))
+                if ((state.sb.ToString().IndexOf("\r\n\r\n") == -1) && (bytes != 0))
                 {
                     // All of the data has not been received.
                     // Continue reading.
                     Logging.LogWarnMessage("M9MobileClientSocketService: End of message indicator not found, receive continuing...");
-                    doAsyncReceive(asynResult);
+                    doAsyncReceive(state);
                 }
                 else
                 {
@@ -171,7 +171,7 @@ namespace Web911.Core.M9Comms
 
                     // One read may hold several messages; each one up to its blank line is
                     // handled in turn, and a partial one stays for the next read.
-                    String received = asynResult.sb.ToString();
+                    String received = state.sb.ToString();
                     int end;
                     while ((end = received.IndexOf("\r\n\r\n")) != -1)
                     {
@@ -187,20 +187,20 @@ namespace Web911.Core.M9Comms
                         String response;
 
                         // Call the Request handler with the request name and Request Payload
-                        ServerRequestStatus result1 = ServerRequestReceived(cr.requestName, cr.payload, secureStream);
+                        ServerRequestStatus requestStatus = ServerRequestReceived(cr.requestName, cr.payload, secureStream);
 
                         // Throws NullReferenceException if no handler is attached to
                         // ServerRequestReceived; the exception escapes the read callback.
-                        if (result1 == ServerRequestStatus.OK)
+                        if (requestStatus == ServerRequestStatus.OK)
                         {
                             // Send response back to Requester.
                             response = "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 0\r\n\r\n";
                         }
-                        else if (result1 == ServerRequestStatus.BAD_REQUEST)
+                        else if (requestStatus == ServerRequestStatus.BAD_REQUEST)
                         {
                             response = "HTTP/1.1 400 Bad Request\r\nContent-Type: text/html\r\nContent-Length: 0\r\n\r\n";
                         }
-                        else if (result1 == ServerRequestStatus.CLIENT_NOT_REGISTERED)
+                        else if (requestStatus == ServerRequestStatus.CLIENT_NOT_REGISTERED)
                         {
                             // Client is not registered
                             response = "HTTP/1.1 401 Not Registered\r\nContent-Type: text/html\r\nContent-Length: 0\r\n\r\n";
@@ -247,10 +247,10 @@ namespace Web911.Core.M9Comms
 
                     received = received.Substring(end + 4);
                     }
-                    asynResult.sb.Clear();
-                    asynResult.sb.Append(received);
+                    state.sb.Clear();
+                    state.sb.Append(received);
 
-                    doAsyncReceive(asynResult);
+                    doAsyncReceive(state);
                 }
 
                 Logging.LogDebugMessage("M9MobileClientSocketService: End new message processing.");
@@ -320,7 +320,7 @@ namespace Web911.Core.M9Comms
                     if (resp == "201")
                     {
                         retVal.status = "RESPONSE_DATA_REGISTER";
-                        retVal.requestName = RESGISTRATION_SUCCESSFUL;
+                        retVal.requestName = REGISTRATION_SUCCESSFUL;
                     }
                     else if (resp == "202")
                     {
@@ -343,7 +343,7 @@ namespace Web911.Core.M9Comms
                     {
                         // Any other status leaves status at GET_DATA_ERROR, so the caller answers
                         // with 400 Bad Message rather than passing this name on.
-                        retVal.requestName = RESGISTRATION_UNSUCCESSFUL;
+                        retVal.requestName = REGISTRATION_UNSUCCESSFUL;
                     }
                 }
             }
@@ -387,10 +387,6 @@ namespace Web911.Core.M9Comms
         {
             try
             {
-                AsyncStateObject state = new AsyncStateObject();
-
-                state.sslStream = m_secureStream;
-
                 // Transform the response message into a ByteArray
 
                 Byte[] responseBytes = System.Text.Encoding.UTF8.GetBytes(respMessage);

@@ -37,8 +37,6 @@ namespace Web911.Core.M9Comms
             try
             {
                 ValleVex.Logging.LogInfoMessage(String.Format("Sending request to server: {0} ", request));
-                AsyncStateObject sobj = new AsyncStateObject();
-                sobj.sslStream = secureStream;
 
                 var byteArray = Encoding.UTF8.GetBytes(request);
                 // Written synchronously: under Mono an SslStream's BeginWrite waits for the

@@ -168,7 +168,7 @@ namespace Web911.Core.M9Comms
                             m_protocols,
                             m_checkCertificateRevocation,
                             m_onAuthenticateAsClient,
-                            new AsyncStateConnectObject { clientSslStream = clientSslStream, sessionID = ((AsyncStateConnectObject)result.AsyncState).sessionID });
+                            new AsyncStateConnectObject { clientSslStream = clientSslStream, sessionID = sessID });
                     }
                     catch (Exception e) {
                         if (clientSslStream != null) {
