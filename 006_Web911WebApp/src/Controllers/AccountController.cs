@@ -130,7 +130,6 @@ namespace Web911.WebApp.Controllers
 
         public ActionResult ChangePassword()
         {
-            string userID = Session["UserName"] as string;
             ViewBag.ClientID = Session["ClientID"];
             ViewBag.SessionID = Session.SessionID;
             ViewBag.SessionTimeout = MvcApplication.getSessionTimeout(HttpContext.Request.Cookies.Get(Session["LOAKey"] as string));
@@ -161,7 +160,6 @@ namespace Web911.WebApp.Controllers
 
                // The ViewBag values are set again because the redisplayed form uses the same
                // layout data as the GET action.
-               string userID = Session["UserName"] as string;
                ViewBag.ClientID = Session["ClientID"];
                ViewBag.SessionID = Session.SessionID;
                ViewBag.SessionTimeout = MvcApplication.getSessionTimeout(HttpContext.Request.Cookies.Get(Session["LOAKey"] as string));
@@ -185,7 +183,6 @@ namespace Web911.WebApp.Controllers
 
         public ActionResult ChangePasswordSuccess()
         {
-            string userID = Session["UserName"] as string;
             ViewBag.ClientID = Session["ClientID"];
             ViewBag.SessionID = Session.SessionID;
             ViewBag.SessionTimeout = MvcApplication.getSessionTimeout(HttpContext.Request.Cookies.Get(Session["LOAKey"] as string));

@@ -58,8 +58,7 @@ namespace Web911.WebApp.Controllers
 
 			String clientID = (String)Session["ClientID"];
 			AlarmRepository repository = Singleton<Repository>.Instance.AlarmRepositories[clientID];
-			AlarmModel alarm = new AlarmModel();
-			alarm = repository.Find(id);
+			AlarmModel alarm = repository.Find(id);
 			return PartialView(alarm);
 		}
 
@@ -70,8 +69,7 @@ namespace Web911.WebApp.Controllers
 
 			String clientID = (String)Session["ClientID"];
 			AlarmRepository repository = Singleton<Repository>.Instance.AlarmRepositories[clientID];
-			AlarmModel alarm = new AlarmModel();
-			alarm = repository.Find(id);
+			AlarmModel alarm = repository.Find(id);
 
 			// Create an acknowledge model to send the alarm to the view
 			AcknowledgeModel acknowledge = new AcknowledgeModel { Alarm = new AlarmModel(alarm) };

@@ -123,14 +123,7 @@ namespace Web911.WebApp.Controllers
                     obj =>
                     {
                         var _obj = (Web911.Core.Events.RespComplete)obj;
-                        object _resp;
-                        string _clientID;
-                        string _resptype;
-
-
-                        _resp = _obj.resp;
-                        _clientID = clientID;
-                        _resptype = _obj.respType;
+                        string _resptype = _obj.respType;
 
 
                         lock (EventManagerLock)
@@ -147,8 +140,8 @@ namespace Web911.WebApp.Controllers
 
 
 
-                        AsyncManager.Parameters["resp"] = _resp;
-                        AsyncManager.Parameters["clientID"] = _clientID;
+                        AsyncManager.Parameters["resp"] = _obj.resp;
+                        AsyncManager.Parameters["clientID"] = clientID;
                         AsyncManager.Parameters["resptype"] = _resptype;
                         AsyncManager.OutstandingOperations.Decrement();
                     });

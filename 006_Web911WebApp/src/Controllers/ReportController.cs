@@ -29,12 +29,12 @@ namespace Web911.WebApp.Controllers
             ReportRepository repo = Singleton<Repository>.Instance.ReportRepositories[ClientID];
             List<ReportConfigItem> rConfigList = repo.FindReportConfigs();
             // Zero as selectedId marks no entry selected unless a report is numbered zero.
-            IEnumerable<SelectListItem> reportConfigItems = ToSelectList.ToSelectListReports(rConfigList, 00);
+            IEnumerable<SelectListItem> reportConfigItems = ToSelectList.ToSelectListReports(rConfigList, 0);
             int reportNumber = Singleton<Repository>.Instance.ReportRepositories[ClientID].CurrentReportNumber;
             ReportViewModel reportView = new ReportViewModel
                 {
                     ReportNumber = reportNumber,
-                    reportConfig = new ReportConfig { reportConfigItems = reportConfigItems, selectionID = 00 },
+                    reportConfig = new ReportConfig { reportConfigItems = reportConfigItems, selectionID = 0 },
                     reportItemList = new List<ReportItem>()
             };
             ViewBag.ClientID = ClientID;
