@@ -23,7 +23,7 @@ namespace ValleVex
         /// Returns true once the listener has started; on any failure the error is logged and false
         /// is returned, never thrown.
         /// </summary>
-        public Boolean CreateHTTPListener(string IPAddress, 
+        public Boolean CreateHTTPListener(string hostNameOrAddress, 
                                           int Port,
                                           int SSLPort,
                                           string AppName,
@@ -33,17 +33,17 @@ namespace ValleVex
             m_processContext = ProcessContext;
             try
             {
-                ValleVex.Logging.LogDebugMessage("createHTTPListener: TcpListener: IPAddress:SSLPort = {0}:{1}", IPAddress, SSLPort);
-                IPAddress[] localIPs = Dns.GetHostAddresses(IPAddress);
+                ValleVex.Logging.LogDebugMessage("createHTTPListener: TcpListener: IPAddress:SSLPort = {0}:{1}", hostNameOrAddress, SSLPort);
+                IPAddress[] localIPs = Dns.GetHostAddresses(hostNameOrAddress);
                 IPAddress ipAddress = null;
                 // Only the first IPv4 result is used; an IPv6-only host name leaves ipAddress
                 // null.
-                foreach (IPAddress add in localIPs)
+                foreach (IPAddress address in localIPs)
                 {
-                    ValleVex.Logging.LogDebugMessage("createHTTPListener: TcpListener: add.AddressFamily = {0}", add.AddressFamily);
-                    if (add.AddressFamily == AddressFamily.InterNetwork)
+                    ValleVex.Logging.LogDebugMessage("createHTTPListener: TcpListener: add.AddressFamily = {0}", address.AddressFamily);
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        ipAddress = new IPAddress(add.GetAddressBytes());
+                        ipAddress = new IPAddress(address.GetAddressBytes());
                         break;
                     }
                 }
@@ -88,13 +88,13 @@ namespace ValleVex
             return false;
         }
 
-        private void ListenForRequests(HttpListener HttpListener)
+        private void ListenForRequests(HttpListener listener)
         {
             try
             {
                 // Only one pending BeginGetContext exists at a time; the callback re-arms it after
                 // each request.
-                HttpListener.BeginGetContext(ListenerCallback, HttpListener);
+                listener.BeginGetContext(ListenerCallback, listener);
                 ValleVex.Logging.LogDebugMessage("Listener waiting for request...");
             }
             catch (SocketException e)

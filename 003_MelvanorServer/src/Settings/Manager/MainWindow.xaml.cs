@@ -720,11 +720,9 @@ namespace Melvanor.Server.Settings.Manager
             }
         }
 
-        private void ShowMessageBox(string messageBoxText, string caption, MessageBoxImage type)
+        private void ShowMessageBox(string messageBoxText, string caption, MessageBoxImage icon)
         {
-            MessageBoxButton button = MessageBoxButton.OK;
-            MessageBoxImage icon = type;
-            MessageBox.Show(messageBoxText, caption, button, icon);
+            MessageBox.Show(messageBoxText, caption, MessageBoxButton.OK, icon);
         }
 
         private void RegisteredClients_SelectionChanged(object sender, SelectionChangedEventArgs e)

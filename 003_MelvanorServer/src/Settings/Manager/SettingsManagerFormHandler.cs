@@ -82,17 +82,17 @@ namespace Melvanor.Server.Settings.Manager
         /// <summary>
         /// When neither value was saved, no message box is shown at all.
         /// </summary>
-        private void showAddrMessageBox(string addrType, bool addr, bool port)
+        private void showAddrMessageBox(string addrType, bool addrSaved, bool portSaved)
         {
-            if (addr && port) 
+            if (addrSaved && portSaved) 
             {
                 MessageBox.Show(string.Format("{0} IP address and port number saved.", addrType));
             } 
-            else if (addr)
+            else if (addrSaved)
             {
                 MessageBox.Show(string.Format("{0} IP address saved.", addrType));
             }
-            else if (port)
+            else if (portSaved)
             {
                 MessageBox.Show(string.Format("{0} port number saved.", addrType));
             }

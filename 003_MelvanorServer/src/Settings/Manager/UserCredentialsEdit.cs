@@ -87,7 +87,7 @@ namespace Melvanor.Server.Settings.Manager
 
             labelUnlockUser.ForeColor = _userLocked ? Color.Red : Color.Black;
             // The unlock box is enabled only for locked users.
-            UnlockUser.Enabled = _userLocked ? true : false;
+            UnlockUser.Enabled = _userLocked;
         }
 
         private void buttonSaveM911Code_Click(object sender, EventArgs e)

@@ -17,8 +17,7 @@ namespace ValleVex.Web.Optimization
         {
             foreach (var file in files)
             {
-                // The true argument turns on replacement of relative URLs with absolute paths as
-                // each file is added.
+                // The true argument makes a file that does not exist throw as it is added.
                 AddFile(file, true);
             }
         }
