@@ -16,7 +16,7 @@ using Xunit;
 namespace Melvanor.Tests
 {
     /// <summary>
-    /// The web app as built (006_Web911WebApp/src), started with its start script on a test port
+    /// The web app as built (Web911.WebApp/src), started with its start script on a test port
     /// from a copy whose Web.config points at the test server and its database, with report names
     /// and users made by add-user.sh (webuserN with the Melvanor code webappN, one for each test
     /// that logs in, so that no login takes another's channel). Started on first use in the hosted
@@ -34,7 +34,7 @@ namespace Melvanor.Tests
             {
                 return;
             }
-            string project = Path.GetFullPath(Path.Combine(TestFolders.Output, "../../../../006_Web911WebApp"));
+            string project = Path.GetFullPath(Path.Combine(TestFolders.Output, "../../../../Web911.WebApp"));
             string source = Path.Combine(project, "src");
             string site = Path.Combine(ServerUnderTest.Folder, "site");
             string db = Path.Combine(ServerUnderTest.Folder, "M9.s3db");
@@ -49,7 +49,7 @@ namespace Melvanor.Tests
                 .Replace("\"59111\"", "\"" + ServerUnderTest.Port + "\"")
                 .Replace("\"MaxAlarmSubscriptionTimeout\" value=\"60\"", "\"MaxAlarmSubscriptionTimeout\" value=\"5\"")
                 .Replace("\"LoginTimeout\" value=\"10\"", "\"LoginTimeout\" value=\"60\"")
-                .Replace("|DataDirectory|/../../../002_MelvanorServer/bin/Debug/net48/M9.s3db", db));
+                .Replace("|DataDirectory|/../../../Melvanor.Server/bin/Debug/net48/M9.s3db", db));
             using (var conn = new SQLiteConnection("Data Source=" + db))
             {
                 conn.Open();

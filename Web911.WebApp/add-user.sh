@@ -2,11 +2,11 @@
 # Adds a web app user through the site's Membership provider (SQLiteMembershipProvider, the same
 # options as Web.config) to the Melvanor Server's database.
 # Usage: add-user.sh USER PASSWORD MELVANOR-CODE [DATABASE]
-#   DATABASE defaults to the server's 002_MelvanorServer/bin/Debug/net48/M9.s3db.
+#   DATABASE defaults to the server's Melvanor.Server/bin/Debug/net48/M9.s3db.
 # Needs the built site (src/bin) and Mono's mcs.
 set -euo pipefail
 HERE=$(cd "$(dirname "$0")" && pwd)
-DB=$(realpath "${4:-$HERE/../002_MelvanorServer/bin/Debug/net48/M9.s3db}")
+DB=$(realpath "${4:-$HERE/../Melvanor.Server/bin/Debug/net48/M9.s3db}")
 WORK=$(mktemp -d)
 trap 'rm -rf "$WORK"' EXIT
 cp "$HERE"/src/bin/*.dll "$HERE"/src/bin/System.Data.SQLite.dll.config "$WORK"

@@ -3,7 +3,7 @@
 #   melvanor.pfx         the listener's certificate, opened with the password in M9X509Certificate
 #   pushproxyclient.pfx  the client certificate for the push proxies, password from clientProfile (empty)
 # (3DES/SHA1 protection, which Mono reads.)
-# Usage: 002_MelvanorServer/make-certificates.sh <server output folder>
+# Usage: Melvanor.Server/make-certificates.sh <server output folder>
 set -euo pipefail
 out=${1:?server output folder}
 tmp=$(mktemp -d)
