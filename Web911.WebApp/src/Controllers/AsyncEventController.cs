@@ -28,17 +28,17 @@ namespace Web911.WebApp.Controllers
             public bool isCancelled;
             public DateTime time;
         }
-        private static Dictionary<string, EventManager> EventManagerInstance;
-        // Requests and their callbacks on other threads change EventManagerInstance under this lock.
+        private static Dictionary<string, EventManager> EventManagers;
+        // Requests and their callbacks on other threads change EventManagers under this lock.
         private static readonly object EventManagerLock = new object();
 
         public AsyncEventController()
         {
             lock (EventManagerLock)
             {
-                if (AsyncEventController.EventManagerInstance == null)
+                if (AsyncEventController.EventManagers == null)
                 {
-                    AsyncEventController.EventManagerInstance = new Dictionary<string, EventManager>();
+                    AsyncEventController.EventManagers = new Dictionary<string, EventManager>();
                 }
             }
         }
@@ -50,14 +50,14 @@ namespace Web911.WebApp.Controllers
                 string EMID = clientID + sessionID;
                 lock (EventManagerLock)
                 {
-                    if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                    if (AsyncEventController.EventManagers.ContainsKey(EMID))
                     {
-                        if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                        if (AsyncEventController.EventManagers[EMID].isCancelled == false)
                         {
-                            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
-                            AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
-                            AsyncEventController.EventManagerInstance[EMID].eventType = "cancellation_event";
-                            AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                            AsyncEventController.EventManagers[EMID].cancellationTokenSource.Cancel();
+                            AsyncEventController.EventManagers[EMID].cancellationTokenSource.Dispose();
+                            AsyncEventController.EventManagers[EMID].eventType = "cancellation_event";
+                            AsyncEventController.EventManagers[EMID].isCancelled = true;
                             Logging.LogDebugMessage("Subscription cancelled for {0} - {1}", clientID, sessionID);
                         }
                     }
@@ -86,25 +86,25 @@ namespace Web911.WebApp.Controllers
             CancellationTokenSource myCancellationTokenSource = new CancellationTokenSource();
             lock (EventManagerLock)
             {
-                if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                if (AsyncEventController.EventManagers.ContainsKey(EMID))
                 {
-                    if (AsyncEventController.EventManagerInstance[EMID].isCancelled == false)
+                    if (AsyncEventController.EventManagers[EMID].isCancelled == false)
                     {
-                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Cancel();
-                        AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource.Dispose();
-                        AsyncEventController.EventManagerInstance[EMID].isCancelled = true;
+                        AsyncEventController.EventManagers[EMID].cancellationTokenSource.Cancel();
+                        AsyncEventController.EventManagers[EMID].cancellationTokenSource.Dispose();
+                        AsyncEventController.EventManagers[EMID].isCancelled = true;
                         Logging.LogDebugMessage("CLIENT {0}: Subscription cancelled", clientID);
                     }
                 }
                 else
                 {
-                    AsyncEventController.EventManagerInstance.Add(EMID, new EventManager());
+                    AsyncEventController.EventManagers.Add(EMID, new EventManager());
                 }
 
-                AsyncEventController.EventManagerInstance[EMID].cancellationTokenSource = myCancellationTokenSource;
-                AsyncEventController.EventManagerInstance[EMID].eventType = eventType;
-                AsyncEventController.EventManagerInstance[EMID].isCancelled = false;
-                AsyncEventController.EventManagerInstance[EMID].time = System.DateTime.Now;
+                AsyncEventController.EventManagers[EMID].cancellationTokenSource = myCancellationTokenSource;
+                AsyncEventController.EventManagers[EMID].eventType = eventType;
+                AsyncEventController.EventManagers[EMID].isCancelled = false;
+                AsyncEventController.EventManagers[EMID].time = System.DateTime.Now;
             }
 
 
@@ -128,12 +128,12 @@ namespace Web911.WebApp.Controllers
 
                         lock (EventManagerLock)
                         {
-                            if (AsyncEventController.EventManagerInstance.ContainsKey(EMID))
+                            if (AsyncEventController.EventManagers.ContainsKey(EMID))
                             {
-                                if ((_resptype == "cancellation") && (AsyncEventController.EventManagerInstance[EMID].eventType == "cancellation_event"))
+                                if ((_resptype == "cancellation") && (AsyncEventController.EventManagers[EMID].eventType == "cancellation_event"))
                                 {
                                     _resptype = "termination";
-                                    AsyncEventController.EventManagerInstance.Remove(EMID);
+                                    AsyncEventController.EventManagers.Remove(EMID);
                                 }
                             }
                         }
